@@ -1,0 +1,8 @@
+using System.Security.Cryptography;
+
+namespace Daltatix.Crypto.Common
+{
+    public class AsysmetricKey
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Daltatix.Crypto.Common
+{
+    class Configuration
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Daltatix.Crypto
+{
+    interface ICrypto
+    {
+        byte[] Encrypt(byte[] dataToEncrypt);
+        byte[] Decrypt(byte[] dataToDecrypt);
+    }
+}

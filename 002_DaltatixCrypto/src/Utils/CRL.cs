@@ -1,0 +1,91 @@
+using System;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Org.BouncyCastle.X509;
+
+namespace Daltatix.Crypto.Utils
+{
+    public class CRL
+    {
+        public bool GetCertificateRevokedStatusFromCRL(X509Certificate2 x509Cert2, DateTime timeCheck, string urlCRL)
+        {
+            if (x509Cert2 == null)
+                throw new ArgumentException("Certificate is not initialized.");
+            bool flag = false;
+
+            if (string.IsNullOrEmpty(urlCRL))
+                urlCRL = GetCRLUrl(x509Cert2);
+
+            if (urlCRL == string.Empty)
+            {
+                return false;
+            }
+
+            WebClient wc = new WebClient();
+            byte[] crlBytes;
+            try
+            {
+                crlBytes = wc.DownloadData(new Uri(urlCRL));
+            }
+            catch (Exception)
+            {
+                throw new Exception("Internet disconnect.");
+            }
+
+            X509CrlParser parser = new X509CrlParser();
+            X509Crl crl = parser.ReadCrl(crlBytes);
+
+            Org.BouncyCastle.Math.BigInteger serial = new Org.BouncyCastle.Math.BigInteger(x509Cert2.SerialNumber, 16);
+
+            X509CrlEntry crlEntry = (X509CrlEntry)crl.GetRevokedCertificate(serial);
+
+            if (crlEntry != null && crlEntry.RevocationDate <= timeCheck)
+            {
+                flag = true;
+            }
+            else
+            {
+                flag = false;
+            }
+
+            return flag;
+        }
+
+        public static string GetCRLUrl(X509Certificate2 certificate)
+        {
+            if (certificate == null)
+                throw new ArgumentNullException("Certificate");
+
+            try
+            {
+                X509ExtensionCollection colExtensions = certificate.Extensions;
+                string sData = string.Empty;
+                int ind = 0;
+                int ind1 = 0;
+
+                X509ExtensionEnumerator enumerator = colExtensions.GetEnumerator();
+                while(enumerator.MoveNext())
+                {
+                    X509Extension extCurrent = enumerator.Current;
+                    if(extCurrent.Oid.Value == "2.5.29.31")
+                    {
+                        sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData).ToLower();
+                        ind = sData.IndexOf("http://");
+                        ind1 = sData.IndexOf(".crl");
+                        sData = sData.Substring(ind, ind1 + 4 - ind);
+
+                        return sData;
+                    }
+                }
+
+                return sData;
+            }
+            catch (Exception e)
+            {
+                throw e;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Daltatix.Crypto.Utils
+{
+    public enum CertificateStatus 
+    {
+        Good,
+        Revoked,
+        Unknown,
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Collections;
+using System.Security.Cryptography.X509Certificates;
+using System.Collections.Generic;
+using iTextSharp.text.pdf;
+using iTextSharp.text;
+
+
+namespace Daltatix.Crypto.Utils
+{
+    public class PdfUtils
+    {
+        public static byte[] ReadPdfFromFile(string fileName)
+        {
+            if (string.IsNullOrEmpty(fileName))
+                throw new System.ArgumentException("fileName is null.");
+            if (!File.Exists(fileName))
+                throw new System.ArgumentException("File not found. Check file input.");
+            return File.ReadAllBytes(fileName);
+        }
+
+        public static bool WritePdfByteToFile(byte[] pdfData, string outFile)
+        {
+            bool isWriten = false;
+
+            if ((pdfData == null) || (pdfData.Length == 0))
+                throw new System.ArgumentException("Pdf input is null. Please check input data.");
+            if(string.IsNullOrEmpty(outFile))
+                throw new System.ArgumentException("outFile is null.");
+
+            if(File.Exists(outFile))
+                System.Console.Write("");
+            using (FileStream file = new FileStream(outFile, System.IO.FileMode.CreateNew))
+            {
+                file.Write(pdfData, 0, pdfData.Length);
+            }
+
+            return isWriten;
+        }
+
+        public static List<X509Certificate2> GetCertFromPDFSignature(byte[] signedData)
+        {
+            List<X509Certificate2> listRert = new List<X509Certificate2>();
+            try
+            {
+                PdfReader reader = new PdfReader(signedData);
+                AcroFields fields = reader.AcroFields;
+
+                ArrayList signNames = fields.GetSignatureNames();
+                for (int i = 0; i < signNames.Count; i++)
+                {
+                    string name = (string)signNames[i];
+                    PdfPKCS7 pkcs7 = fields.VerifySignature(name);
+                    DateTime cal = pkcs7.SignDate;
+                    Org.BouncyCastle.X509.X509Certificate[] certs = pkcs7.Certificates;
+                    Org.BouncyCastle.X509.X509Certificate cert2 = certs[0];
+                    if (cert2 != null)
+                    {
+                        X509Certificate2 cer = Daltatix.Crypto.Utils.CertUtils.ToX509Certificate2(cert2);
+                        listRert.Add(cer);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            return listRert;
+        }
+
+
+        public static DateTime GetDataSignedFromPDFSignature(byte[] signedData)
+        {
+            DateTime cal = new DateTime();
+            try
+            {
+                PdfReader reader = new PdfReader(signedData);
+                AcroFields fields = reader.AcroFields;
+
+                ArrayList signNames = fields.GetSignatureNames();
+                for (int i = 0; i < signNames.Count; i++)
+                {
+                    string name = (string)signNames[i];
+                    System.Console.Out.WriteLine("Signature name: " + name);
+                    System.Console.Out.WriteLine("Signature covers whole document: " + fields.SignatureCoversWholeDocument(name));
+                    System.Console.Out.WriteLine("Document revision: " + fields.GetRevision(name) + " of " + fields.TotalRevisions);
+
+                    PdfPKCS7 pkcs7 = fields.VerifySignature(name);
+                    cal = pkcs7.SignDate;
+                }
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            return cal;
+        }
+    }
+
+}
