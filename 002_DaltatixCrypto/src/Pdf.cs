@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Pkcs;
 using System.Collections;
 using System.Collections.Generic;
+using System.util;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -335,14 +336,14 @@ namespace Daltatix.Crypto
             byte[] result = null;
             using (MemoryStream memoryStream = new MemoryStream())
             {
-                PdfStamper stamper = PdfStamper.CreateSignature(reader, memoryStream, '\0', System.IO.Path.Combine(System.IO.Path.GetTempPath(), "temp.pdf"), true);
+                PdfStamper stamper = PdfStamper.CreateSignature(reader, memoryStream, '\0', null, true);
 
                 Org.BouncyCastle.X509.X509Certificate[] chain = CertUtils.GetChainBouncyCastleCertificate(x509Cert2);
 
                 PdfSignatureAppearance signatureAppearance = stamper.SignatureAppearance;
                 iTextSharp.text.Font font = FontFactory.GetFont("C:/WINDOWS/Fonts/times.ttf",BaseFont.IDENTITY_H, true);
                 font.Size = sigFontSize;
-                font.Color = new iTextSharp.text.Color(sigFontColor.Red, sigFontColor.Green, sigFontColor.Blue);
+                font.Color = new iTextSharp.text.BaseColor(sigFontColor.Red, sigFontColor.Green, sigFontColor.Blue);
                 signatureAppearance.Layer2Font = font;
                 signatureAppearance.Acro6Layers = !isShowImageStatus;
                 signatureAppearance.SignDate = System.DateTime.Now;
@@ -365,9 +366,9 @@ namespace Daltatix.Crypto
 
                 PdfSignature dic;
                 if(detached)
-                    dic = new PdfSignature(PdfName.ADOBE_PPKLITE, PdfName.ADBE_PKCS7_DETACHED);
+                    dic = new PdfSignature(PdfName.AdobePpklite, PdfName.AdbePkcs7Detached);
                 else
-                    dic = new PdfSignature(PdfName.ADOBE_PPKMS, PdfName.ADBE_PKCS7_SHA1);
+                    dic = new PdfSignature(PdfName.AdobePpkms, PdfName.AdbePkcs7Sha1);
                 if (visible)
                 {
                     signatureAppearance.SetVisibleSignature(new Rectangle(sigX, sigY, sigX + sigW, sigY + sigH), sigPage, null);
@@ -384,10 +385,10 @@ namespace Daltatix.Crypto
                         signatureAppearance.GetLayer(2).AddImage(img);
 
                         signatureAppearance.GetLayer(2).BeginText();
-                        signatureAppearance.GetLayer(2).SetRGBColorFill(sigFontColor.Red, sigFontColor.Green, sigFontColor.Blue);
+                        signatureAppearance.GetLayer(2).SetRgbColorFill(sigFontColor.Red, sigFontColor.Green, sigFontColor.Blue);
                         signatureAppearance.GetLayer(2).SetFontAndSize(font.BaseFont, sigFontSize);
 
-                        signatureAppearance.GetLayer(2).ShowTextAligned(Element.ALIGN_LEFT, "Ký bởi : " + PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN").ToString(), imgWidth + sigFontSize, img.ScaledHeight - sigFontSize, 0);
+                        signatureAppearance.GetLayer(2).ShowTextAligned(Element.ALIGN_LEFT, "Ký bởi : " + PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN").ToString(), imgWidth + sigFontSize, img.ScaledHeight - sigFontSize, 0);
                         signatureAppearance.GetLayer(2).ShowTextAligned(Element.ALIGN_LEFT, "Ký ngày : " + System.DateTime.Now, imgWidth + sigFontSize, img.ScaledHeight - 2 * sigFontSize, 0);
                         if (signatureAppearance.Reason != null)
                         {
@@ -410,7 +411,7 @@ namespace Daltatix.Crypto
                     else
                     {
                         StringBuilder layer2 = new StringBuilder();
-                        layer2.Append("Ký bởi : " + PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN").ToString());
+                        layer2.Append("Ký bởi : " + PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN").ToString());
                         layer2.Append("\nKý ngày : " + System.DateTime.Now);
                         if (signatureAppearance.Reason != null)
                         {
@@ -433,13 +434,13 @@ namespace Daltatix.Crypto
                 }
 
                 dic.Date = new PdfDate(signatureAppearance.SignDate);
-                dic.Name = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+                dic.Name = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
                 signatureAppearance.CryptoDictionary = dic;
                 
                 int estimatedSize = 8000;
 
-                Hashtable exclusion = new Hashtable();
-                exclusion.Add(PdfName.CONTENTS, estimatedSize * 2 + 2);
+                NullValueDictionary<PdfName, int> exclusion = new NullValueDictionary<PdfName, int>();
+                exclusion.Add(PdfName.Contents, estimatedSize * 2 + 2);
                 signatureAppearance.PreClose(exclusion);
 
                 byte[] msg = GetMsgToSign(signatureAppearance.RangeStream, detached);
@@ -457,7 +458,7 @@ namespace Daltatix.Crypto
                 Array.Copy(pk, 0, paddedSig, 0, pk.Length);
 
                 PdfDictionary dic2 = new PdfDictionary();
-                dic2.Put(PdfName.CONTENTS, new PdfString(paddedSig).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(paddedSig).SetHexWriting(true));
 
 
                 signatureAppearance.Close(dic2);
@@ -622,7 +623,7 @@ namespace Daltatix.Crypto
             }
             PdfReader reader = new PdfReader(signedData);
             AcroFields af = reader.AcroFields;
-            ArrayList names = af.GetSignatureNames();
+            IList<string> names = af.GetSignatureNames();
             for (int k = 0; k < names.Count; ++k)
             {
                 
@@ -630,9 +631,9 @@ namespace Daltatix.Crypto
                 Console.Out.WriteLine("Signature name: " + name);
                 Console.Out.WriteLine("Signature covers whole document: " + af.SignatureCoversWholeDocument(name));
                 Console.Out.WriteLine("Document revision: " + af.GetRevision(name) + " of " + af.TotalRevisions);
-                PdfPKCS7 pk = af.VerifySignature(name);
+                PdfPkcs7 pk = af.VerifySignature(name);
                 DateTime dt = pk.SignDate;
-                Console.Out.WriteLine("Subject: " + PdfPKCS7.GetSubjectFields(pk.SigningCertificate).GetField("CN"));
+                Console.Out.WriteLine("Subject: " + PdfPkcs7.GetSubjectFields(pk.SigningCertificate).GetField("CN"));
                 isVerify = pk.Verify();
                 Console.Out.WriteLine("Document modified: " + !pk.Verify());
 
@@ -642,7 +643,7 @@ namespace Daltatix.Crypto
         #endregion
         static void SetSigCryptoFromCipherParam(PdfSignatureAppearance sigAppearance, ICipherParameters key, Org.BouncyCastle.X509.X509Certificate[] chain)
         {
-            sigAppearance.SetCrypto(key, chain, null, PdfSignatureAppearance.WINCER_SIGNED);
+            sigAppearance.SetCrypto(key, chain, null, PdfSignatureAppearance.WincerSigned);
         }
         static void SetSigText(PdfSignatureAppearance sigAppearance, IList<Org.BouncyCastle.X509.X509Certificate> chain)
         {
@@ -658,7 +659,7 @@ namespace Daltatix.Crypto
             sigAppearance.SignDate = System.DateTime.Now;
 
             // Set font for drawing the sig text
-            string signerName = PdfPKCS7.GetSubjectFields(chain[0]).GetField("CN");
+            string signerName = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             DateTime signingTime = sigAppearance.SignDate;
             sigAppearance.Layer2Text = String.Format(SigTextFormat, signerName, _dteServer.ToString("dd/MM/yyyy HH:mm:ss"));
             sigAppearance.Layer2Font = new iTextSharp.text.Font(luxiSansBold);

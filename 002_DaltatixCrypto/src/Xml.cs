@@ -574,8 +574,7 @@ namespace Daltatix.Crypto
    
         public bool Verify(byte[] dataToVerify, Encoding encoding)
         {
-     
-        return false;
+            return Verify(dataToVerify == null ? null : Encoding.UTF8.GetBytes(encoding.GetString(dataToVerify)));
         }
 
         #endregion

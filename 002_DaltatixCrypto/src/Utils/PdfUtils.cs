@@ -47,11 +47,11 @@ namespace Daltatix.Crypto.Utils
                 PdfReader reader = new PdfReader(signedData);
                 AcroFields fields = reader.AcroFields;
 
-                ArrayList signNames = fields.GetSignatureNames();
+                IList<string> signNames = fields.GetSignatureNames();
                 for (int i = 0; i < signNames.Count; i++)
                 {
                     string name = (string)signNames[i];
-                    PdfPKCS7 pkcs7 = fields.VerifySignature(name);
+                    PdfPkcs7 pkcs7 = fields.VerifySignature(name);
                     DateTime cal = pkcs7.SignDate;
                     Org.BouncyCastle.X509.X509Certificate[] certs = pkcs7.Certificates;
                     Org.BouncyCastle.X509.X509Certificate cert2 = certs[0];
@@ -78,7 +78,7 @@ namespace Daltatix.Crypto.Utils
                 PdfReader reader = new PdfReader(signedData);
                 AcroFields fields = reader.AcroFields;
 
-                ArrayList signNames = fields.GetSignatureNames();
+                IList<string> signNames = fields.GetSignatureNames();
                 for (int i = 0; i < signNames.Count; i++)
                 {
                     string name = (string)signNames[i];
@@ -86,7 +86,7 @@ namespace Daltatix.Crypto.Utils
                     System.Console.Out.WriteLine("Signature covers whole document: " + fields.SignatureCoversWholeDocument(name));
                     System.Console.Out.WriteLine("Document revision: " + fields.GetRevision(name) + " of " + fields.TotalRevisions);
 
-                    PdfPKCS7 pkcs7 = fields.VerifySignature(name);
+                    PdfPkcs7 pkcs7 = fields.VerifySignature(name);
                     cal = pkcs7.SignDate;
                 }
             }
