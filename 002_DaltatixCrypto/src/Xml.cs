@@ -372,7 +372,7 @@ namespace Daltatix.Crypto
             // Find the specified element in the XmlDoc object
             //  and create a new XmlElemnt object.
             //////////////////////////////////////////////
-            var elementToEncrypt = Doc.GetElementsByTagName("Data")[0] as XmlElement;
+            var elementToEncrypt = Doc.GetElementsByTagName(ElementToEncrypt)[0] as XmlElement;
             // Throw an XmlException if the element was not found.
             if (elementToEncrypt == null)
             {

@@ -17,7 +17,7 @@ namespace Net.Sf.Pkcs11.Wrapper
     /// <summary>A mechanism type; the values are the PKCS#11 CKM_ numbers.</summary>
     public enum CKM : ulong { }
 
-    public enum UserType : ulong { CKU_SO = 0, CKU_USER = 1 }
+    public enum UserType : ulong { CKU_USER = 1 }
 
     public struct CK_MECHANISM
     {

@@ -110,16 +110,17 @@ namespace Daltatix.Tests
         }
 
         [Fact]
-        public void EncryptReplacesTheDataElement()
+        public void EncryptReplacesTheNamedElement()
         {
             XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<Message><Data>secret</Data></Message>");
+            doc.LoadXml("<Message><Data>public</Data><Secret>hidden</Secret></Message>");
 
-            string encrypted = Xml.Encrypt(doc, "Data", pki.Signer.Public);
+            string encrypted = Xml.Encrypt(doc, "Secret", pki.Signer.Public);
 
-            Assert.DoesNotContain("secret", encrypted);
+            Assert.DoesNotContain("hidden", encrypted);
+            Assert.Contains("<Data>public</Data>", encrypted);
             Assert.Contains("EncryptedData", encrypted);
-            Assert.Empty(doc.GetElementsByTagName("Data"));
+            Assert.Throws<XmlException>(() => Xml.Encrypt(doc, "Missing", pki.Signer.Public));
         }
 
         [Fact]
