@@ -110,9 +110,10 @@ namespace Daltatix.Tests
         {
             Assert.Equal(ca.CrlUrl, CRL.GetCRLUrl(ca.Revoked.Public));
             Assert.Equal(ca.CrlUrl, CertUtils.GetCrlUrl(ca.Revoked.Public));
-            Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, null));
-            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now.AddDays(-1), ca.CrlUrl));
-            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Valid.Public, DateTime.Now, null));
+            // The CRL's revocation dates are UTC.
+            Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.UtcNow, null));
+            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.UtcNow.AddDays(-1), ca.CrlUrl));
+            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Valid.Public, DateTime.UtcNow, null));
         }
 
         [Fact]
