@@ -31,7 +31,7 @@ namespace Daltatix.Tests
             CrlUrl = "http://127.0.0.1:" + crlPort + "/daltatix-ca.crl";
             Valid = Pki.Leaf("Valid Holder", Ca, CrlUrl, OcspUrl);
             Revoked = Pki.Leaf("Revoked Holder", Ca, CrlUrl, OcspUrl);
-            string caPem = Ca.WritePem(folder, "ca");
+            Ca.WritePem(folder, "ca");
             string expiry = DateTime.UtcNow.AddYears(1).ToString("yyMMddHHmmss") + "Z";
             File.WriteAllText(Path.Combine(folder, "index.txt"),
                 "V\t" + expiry + "\t\t" + Valid.Serial + "\tunknown\t/CN=Valid Holder\n" +
