@@ -634,7 +634,7 @@ namespace Daltatix.Crypto
                 PdfPkcs7 pk = af.VerifySignature(name);
                 DateTime dt = pk.SignDate;
                 Console.Out.WriteLine("Subject: " + PdfPkcs7.GetSubjectFields(pk.SigningCertificate).GetField("CN"));
-                isVerify = pk.Verify();
+                isVerify = (k == 0 || isVerify) && pk.Verify();
                 Console.Out.WriteLine("Document modified: " + !pk.Verify());
 
             }

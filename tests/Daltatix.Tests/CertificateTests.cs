@@ -28,7 +28,7 @@ namespace Daltatix.Tests
         {
             OcspUrl = "http://127.0.0.1:" + Tools.FreePort();
             int crlPort = Tools.FreePort();
-            CrlUrl = "http://127.0.0.1:" + crlPort + "/daltatix-ca.crl";
+            CrlUrl = "http://127.0.0.1:" + crlPort + "/Daltatix-CA.crl";
             Valid = Pki.Leaf("Valid Holder", Ca, CrlUrl, OcspUrl);
             Revoked = Pki.Leaf("Revoked Holder", Ca, CrlUrl, OcspUrl);
             Ca.WritePem(folder, "ca");
@@ -49,7 +49,10 @@ namespace Daltatix.Tests
                     try
                     {
                         HttpListenerContext context = crlServer.GetContext();
-                        context.Response.OutputStream.Write(crl, 0, crl.Length);
+                        if (context.Request.Url.AbsoluteUri == CrlUrl)
+                            context.Response.OutputStream.Write(crl, 0, crl.Length);
+                        else
+                            context.Response.StatusCode = 404;
                         context.Response.Close();
                     }
                     catch (Exception)
@@ -103,6 +106,10 @@ namespace Daltatix.Tests
             TestCert stranger = Pki.Leaf("Stranger", Pki.Root("Unknown CA"), null, ca.OcspUrl);
             Assert.Throws<BaseException>(() => CertUtils.CheckOcsp(stranger.Public, DateTime.Now, null));
             Assert.Throws<ArgumentNullException>(() => CertUtils.CheckOcsp(null, DateTime.Now, ca.OcspUrl));
+            // Without the Authority Information Access extension there is no url to ask.
+            Assert.Null(CertUtils.GetOcspUrl(pki.Signer.Public));
+            Assert.Null(CertUtils.GetOcspUrl(pki.Signer.Cert));
+            Assert.Throws<ArgumentException>(() => CertUtils.CheckOcsp(pki.Signer.Public, DateTime.Now, null));
         }
 
         [Fact]
@@ -110,10 +117,29 @@ namespace Daltatix.Tests
         {
             Assert.Equal(ca.CrlUrl, CRL.GetCRLUrl(ca.Revoked.Public));
             Assert.Equal(ca.CrlUrl, CertUtils.GetCrlUrl(ca.Revoked.Public));
-            // The CRL's revocation dates are UTC.
-            Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.UtcNow, null));
-            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.UtcNow.AddDays(-1), ca.CrlUrl));
-            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Valid.Public, DateTime.UtcNow, null));
+            Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, null));
+            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now.AddDays(-1), ca.CrlUrl));
+            Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Valid.Public, DateTime.Now, null));
+        }
+
+        [Fact]
+        public void CrlTimeCheckInALocalZoneAheadOfUtc()
+        {
+            // The revocation was an hour ago; two hours ago, in local time seven hours ahead of UTC, it was not yet revoked.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Ho_Chi_Minh");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(TimeSpan.FromHours(7), TimeZoneInfo.Local.BaseUtcOffset);
+                Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now.AddHours(-2), ca.CrlUrl));
+                Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, null));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

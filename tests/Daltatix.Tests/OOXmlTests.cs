@@ -49,7 +49,8 @@ namespace Daltatix.Tests
             try
             {
                 byte[] docx = NewDocx();
-                Daltatix.Crypto.Utils.OOXmlUtils.WriteToFile(docx, file);
+                Assert.True(Daltatix.Crypto.Utils.OOXmlUtils.WriteToFile(Encoding.UTF8.GetBytes("an older file"), file));
+                Assert.True(Daltatix.Crypto.Utils.OOXmlUtils.WriteToFile(docx, file));
                 Assert.Equal(docx, Daltatix.Crypto.Utils.OOXmlUtils.ReadByteFromFile(file));
                 Assert.Throws<NullReferenceException>(() => Daltatix.Crypto.Utils.OOXmlUtils.ReadByteFromFile(file + ".missing"));
             }

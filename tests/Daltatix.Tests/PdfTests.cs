@@ -49,8 +49,9 @@ namespace Daltatix.Tests
             string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
             try
             {
-                PdfUtils.WritePdfByteToFile(signed, file);
+                Assert.True(PdfUtils.WritePdfByteToFile(signed, file));
                 byte[] read = PdfUtils.ReadPdfFromFile(file);
+                Assert.Equal(signed, read);
                 read[read.Length / 2] ^= 0x20;
                 using (new LicenceFlag("rulePDF"))
                     Assert.False(SafeVerify(read));
@@ -58,6 +59,22 @@ namespace Daltatix.Tests
             finally
             {
                 File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void EverySignatureOfACountersignedPdfMustVerify()
+        {
+            byte[] intact = SignAndVerify(new Pdf { Visible = false });
+            byte[] altered = SignAndVerify(new Pdf { Visible = false });
+            // One byte of the creation date, inside the first signature's range; the file's layout stays.
+            altered[System.Text.Encoding.GetEncoding("ISO-8859-1").GetString(altered).IndexOf("(D:") + 3] ^= 0x01;
+            X509Certificate2 second = Pki.Leaf("Daltatix Countersigner", pki.Ca).WithKey;
+            using (new LicenceFlag("rulePDF"))
+            {
+                Pdf pdf = new Pdf { Visible = false };
+                Assert.True(pdf.Verify(pdf.Sign(intact, second)));
+                Assert.False(pdf.Verify(pdf.Sign(altered, second)));
             }
         }
 

@@ -41,7 +41,7 @@ namespace Daltatix.Crypto.Utils
 
             X509CrlEntry crlEntry = (X509CrlEntry)crl.GetRevokedCertificate(serial);
 
-            if (crlEntry != null && crlEntry.RevocationDate <= timeCheck)
+            if (crlEntry != null && crlEntry.RevocationDate <= timeCheck.ToUniversalTime())
             {
                 flag = true;
             }
@@ -71,9 +71,9 @@ namespace Daltatix.Crypto.Utils
                     X509Extension extCurrent = enumerator.Current;
                     if(extCurrent.Oid.Value == "2.5.29.31")
                     {
-                        sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData).ToLower();
-                        ind = sData.IndexOf("http://");
-                        ind1 = sData.IndexOf(".crl");
+                        sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData);
+                        ind = sData.ToLower().IndexOf("http://");
+                        ind1 = sData.ToLower().IndexOf(".crl");
                         sData = sData.Substring(ind, ind1 + 4 - ind);
 
                         return sData;

@@ -99,7 +99,7 @@ namespace Daltatix.Crypto.Utils
                 return null;
             }
 
-            byte[] bytes = certificate.Extensions[oid].RawData;
+            byte[] bytes = certificate.Extensions[oid]?.RawData;
             if (bytes == null)
             {
                 return null;
@@ -128,7 +128,7 @@ namespace Daltatix.Crypto.Utils
                 return null;
             }
 
-            byte[] bytes = certificate.GetExtensionValue(new DerObjectIdentifier(oid)).GetOctets();
+            byte[] bytes = certificate.GetExtensionValue(new DerObjectIdentifier(oid))?.GetOctets();
             if (bytes == null)
             {
                 return null;
@@ -195,7 +195,7 @@ namespace Daltatix.Crypto.Utils
             if (string.IsNullOrEmpty(url))
             {
                 urls = CertUtils.GetOcspUrl(x509Cert);
-                if (urls.Count > 0)
+                if (urls != null && urls.Count > 0)
                 {
                     url = urls[0];
                 }
@@ -354,9 +354,9 @@ namespace Daltatix.Crypto.Utils
                     X509Extension extCurrent = enumerator.Current;
                     if (extCurrent.Oid.Value == "2.5.29.31")
                     {
-                        sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData).ToLower();
-                        ind = sData.IndexOf("http://");
-                        ind1 = sData.IndexOf(".crl");
+                        sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData);
+                        ind = sData.ToLower().IndexOf("http://");
+                        ind1 = sData.ToLower().IndexOf(".crl");
                         sData = sData.Substring(ind, ind1 + 4 - ind);
 
                         return sData;

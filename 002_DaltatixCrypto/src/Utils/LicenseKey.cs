@@ -43,6 +43,8 @@ namespace Daltatix.Crypto.Utils
             bool checkbkavissuer = false;
             bool checkbkavsubject = false;
             bool checkmicissuer = false;
+            // module rights are granted only once every check has passed
+            Action grants = delegate { };
             foreach (XmlNode node1 in doc2.DocumentElement.ChildNodes)
             {
                 foreach (XmlNode node in node1)
@@ -185,48 +187,49 @@ namespace Daltatix.Crypto.Utils
                         {
                             if (node5.InnerText == "1")
                             {
-                                ruleXML = true;
+                                grants += () => ruleXML = true;
                             }
                         }
                         if (node5.Name == "ModulePDF")
                         {
                             if (node5.InnerText == "1")
                             {
-                                rulePDF = true;
+                                grants += () => rulePDF = true;
                             }
                         }
                         if (node5.Name == "ModuleCMS")
                         {
                             if (node5.InnerText == "1")
                             {
-                                ruleCMS = true;
+                                grants += () => ruleCMS = true;
                             }
                         }
                         if (node5.Name == "ruleOOXML")
                         {
                             if (node5.InnerText == "1")
                             {
-                                ruleOOXML = true;
+                                grants += () => ruleOOXML = true;
                             }
                         }
                         if (node5.Name == "ModuleCertificateUtils")
                         {
                             if (node5.InnerText == "1")
                             {
-                                ruleCertUtils = true;
+                                grants += () => ruleCertUtils = true;
                             }
                         }
                         if (node5.Name == "ModuleImportCert")
                         {
                             if (node5.InnerText == "1")
                             {
-                                ruleImportCert = true;
+                                grants += () => ruleImportCert = true;
                             }
                         }
                     }
                 }
             }
 
+            grants();
             return 0;
         }
 

@@ -18,12 +18,13 @@ namespace Daltatix.Crypto.Utils
             bool isWriten = false;
             if ((data == null) || (data.Length == 0))
                 throw new System.ArgumentException("Data is null.", "data");
-            using (FileStream fstream = new FileStream(outFile, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+            using (FileStream fstream = new FileStream(outFile, System.IO.FileMode.Create, System.IO.FileAccess.Write))
             {
                 BinaryWriter wwriter = new BinaryWriter(fstream);
                 wwriter.Write(data);
                 wwriter.Flush();
             }
+            isWriten = true;
             return isWriten;
         }
     }

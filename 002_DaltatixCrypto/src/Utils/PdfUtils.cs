@@ -35,6 +35,7 @@ namespace Daltatix.Crypto.Utils
             {
                 file.Write(pdfData, 0, pdfData.Length);
             }
+            isWriten = true;
 
             return isWriten;
         }
