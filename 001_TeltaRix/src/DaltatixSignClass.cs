@@ -10,7 +10,8 @@ namespace TeltaRix
 {
     /// <summary>
     /// Holds partner credentials and server address in static fields, so constructing an instance
-    /// sets them for every caller and the last construction wins.
+    /// sets them for every caller and the last construction wins. Verify leaves the signed invoices
+    /// in SignedInvoices, or the reason it failed in ErrorMessage.
     /// </summary>
     public class DaltatixSignClass
     {
@@ -18,6 +19,8 @@ namespace TeltaRix
         public static string PartnerToken;
         public static string ServerAddress = "https://ws.ehoadon.vn";
         public static string TokenCertificate;
+        public static List<InvoiceSigned> SignedInvoices;
+        public static string ErrorMessage;
 
         public DaltatixSignClass(string serveraddress, string partnerguid, string partnertoken, string certificate)
         {
@@ -31,8 +34,8 @@ namespace TeltaRix
         {
             try
             {
-                // A null or throwing connection makes this return null, and Verify then fails
-                // inside its try and returns false.
+                // A null connection makes this return null, and a throwing one passes its exception
+                // on; Verify then fails inside its try and returns false.
                 dynamic wsEHoaDonPublic = WebServiceUtil.ConnectWebService(ServerAddress, "WSPublicEHoaDon") ;
 
                 if (wsEHoaDonPublic == null)
@@ -44,15 +47,17 @@ namespace TeltaRix
                            wsEHoaDonPublic.ExecuteCommand(guid, encryptedData),
                     PartnerGUID, PartnerToken, 6);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return null;
+                throw;
             }
 
         }
 
         public static bool Verify(string InvoiceGUID)
         {
+            SignedInvoices = null;
+            ErrorMessage = "";
             try
             {
                 var rmcmd = BKRemoteCommand();
@@ -72,6 +77,7 @@ namespace TeltaRix
 
                     if (errormess.Length > 0)
                     {
+                        ErrorMessage = errormess;
                         return false;
                     }
                     // Assumes the result list has at least one item; an empty list throws and ends
@@ -93,21 +99,24 @@ namespace TeltaRix
                             return false;
                         }
                         // Signs the UTF-8 bytes and writes the signed XML back into the result
-                        // object, which is not returned to the caller.
+                        // object, which SignedInvoices hands to the caller.
                         var resultbc = bkxml.Sign(Encoding.UTF8.GetBytes(ins.DataXML));
 
                         ins.DataXML = Encoding.UTF8.GetString(resultbc);
                     }
+                    SignedInvoices = lstresult;
 
                     return errormess.Length == 0;
                 }
                 catch (Exception ex)
                 {
+                    ErrorMessage = ex.Message;
                     return false;
                 }
             }
             catch (Exception ex)
             {
+                ErrorMessage = ex.Message;
                 return false;
             }
         }

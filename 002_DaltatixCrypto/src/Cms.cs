@@ -604,7 +604,7 @@ namespace Daltatix.Crypto
 
             // Decrypt the EnvelopedCms message.
             Console.Write("Decrypting Data ... ");
-            decodedEnvelopedCms.Decrypt(decodedEnvelopedCms.RecipientInfos[0]);
+            decodedEnvelopedCms.Decrypt();
 
             Console.WriteLine("Done.");
 

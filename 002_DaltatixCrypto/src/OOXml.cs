@@ -190,8 +190,8 @@ namespace Daltatix.Crypto
         }
 
         /// <summary>
-        /// True only when the package has at least one signature and every signature verifies;
-        /// certificates are not checked here.
+        /// True only when the package has at least one signature, every signature verifies and every
+        /// signer's certificate chains to a trusted root.
         /// </summary>
         private static bool ValidateSignatures(Package package)
         {
@@ -211,6 +211,10 @@ namespace Daltatix.Crypto
             // Check that the signatures are all valid.
             if (result != 0)
                 return false;
+
+            foreach (PackageDigitalSignature signature in dsm.Signatures)
+                if (PackageDigitalSignatureManager.VerifyCertificate(signature.Signer) != X509ChainStatusFlags.NoError)
+                    return false;
 
             return true;
         }
@@ -349,8 +353,8 @@ namespace Daltatix.Crypto
                 msInput.Write(dataTOVerify, 0, dataTOVerify.Length);
                 // OpenOrCreate on a read-write stream lets Package write to the stream; only the
                 // verification result is returned.
-                Package package = Package.Open(msInput, FileMode.OpenOrCreate);
-                return ValidateSignatures(package);
+                using (Package package = Package.Open(msInput, FileMode.OpenOrCreate))
+                    return ValidateSignatures(package);
             }
         }
 

@@ -298,7 +298,7 @@ namespace Daltatix.Crypto
                 throw new ArgumentException("Certificate is null.", "certificate.");
             }
 
-            byte[] raw = certificate.Extensions[oid].RawData;
+            byte[] raw = certificate.Extensions[oid]?.RawData;
 
             if (raw == null)
             {
@@ -431,6 +431,15 @@ namespace Daltatix.Crypto
 
                         signatureAppearance.Layer2Text = layer2.ToString();
                     }
+                }
+                else
+                {
+                    if (signatureAppearance.Reason != null)
+                        dic.Reason = signatureAppearance.Reason;
+                    if (signatureAppearance.Location != null)
+                        dic.Location = signatureAppearance.Location;
+                    if (signatureAppearance.Contact != null)
+                        dic.Contact = signatureAppearance.Contact;
                 }
 
                 dic.Date = new PdfDate(signatureAppearance.SignDate);
@@ -575,7 +584,7 @@ namespace Daltatix.Crypto
         /// <returns></returns>
         private static List<String> GetOcspUrl(Org.BouncyCastle.X509.X509Certificate certificate)
         {
-            if (certificate == null) { throw new ArgumentNullException("Parameter is null.", "certificate"); }
+            if (certificate == null) { throw new ArgumentNullException("certificate", "Parameter is null."); }
 
             try
             {
@@ -611,7 +620,8 @@ namespace Daltatix.Crypto
             bool isVerify = false;
             X509Store x509Store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             x509Store.Open(OpenFlags.ReadOnly);
-            X509Certificate2Collection certCollection = x509Store.Certificates;
+            // A copy: Mono empties the store's own collection when the store closes.
+            X509Certificate2Collection certCollection = new X509Certificate2Collection(x509Store.Certificates);
             x509Store.Close();
             Console.Out.WriteLine("There are " + certCollection.Count + " certificates in the Windows certificate store");
             X509CertificateParser parser = new Org.BouncyCastle.X509.X509CertificateParser();
@@ -634,7 +644,8 @@ namespace Daltatix.Crypto
                 PdfPkcs7 pk = af.VerifySignature(name);
                 DateTime dt = pk.SignDate;
                 Console.Out.WriteLine("Subject: " + PdfPkcs7.GetSubjectFields(pk.SigningCertificate).GetField("CN"));
-                isVerify = (k == 0 || isVerify) && pk.Verify();
+                // The signer's certificate must be valid at the signing date and issued by a trusted root.
+                isVerify = (k == 0 || isVerify) && pk.Verify() && PdfPkcs7.VerifyCertificates(pk.Certificates, certs, null, dt) == null;
                 Console.Out.WriteLine("Document modified: " + !pk.Verify());
 
             }
@@ -661,7 +672,7 @@ namespace Daltatix.Crypto
             // Set font for drawing the sig text
             string signerName = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             DateTime signingTime = sigAppearance.SignDate;
-            sigAppearance.Layer2Text = String.Format(SigTextFormat, signerName, _dteServer.ToString("dd/MM/yyyy HH:mm:ss"));
+            sigAppearance.Layer2Text = String.Format(SigTextFormat, signerName, signingTime);
             sigAppearance.Layer2Font = new iTextSharp.text.Font(luxiSansBold);
         }
         static void SetSigPosition(PdfSignatureAppearance sigAppearance, int oldSigCount)

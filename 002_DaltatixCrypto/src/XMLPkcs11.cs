@@ -177,6 +177,8 @@ namespace Daltatix.Crypto
                         break;
                     }
                 }
+                if (token == null)
+                    token = new Token(slotList[0]);
                 this.session = token.OpenSession(true);
                 if (session == null)
                 {
@@ -196,6 +198,9 @@ namespace Daltatix.Crypto
                         }
                         catch (Exception ex)
                         {
+                            freePKCS11();
+                            this._errorMessage = ex.Message;
+                            _errorStatus = -1;
                             return -1;
                         }
                     }
@@ -249,6 +254,8 @@ namespace Daltatix.Crypto
             catch (Exception ex)
             {
                 freePKCS11();
+                this._errorMessage = ex.Message;
+                _errorStatus = -1;
                 return -1;
 
             }
@@ -286,8 +293,10 @@ namespace Daltatix.Crypto
         }
         private void freePKCS11()
         {
-            session.Logout();
-            pkcs11Module.Dispose();
+            if (isLogin)
+                session.Logout();
+            isLogin = false;
+            pkcs11Module?.Dispose();
         }
         public byte[] SignPkcs11(byte[] dataToSign)
         {
@@ -299,12 +308,12 @@ namespace Daltatix.Crypto
             }
             XmlDocument sourceToSign = new XmlDocument();
             sourceToSign.XmlResolver = null;
-            sourceToSign.LoadXml(System.Text.Encoding.Default.GetString(dataToSign));
+            sourceToSign.LoadXml(System.Text.Encoding.UTF8.GetString(dataToSign));
             XmlDocument xmlSigned = new XmlDocument();
             xmlSigned = this.SignPkcs11(sourceToSign);
             if (xmlSigned != null)
             {
-                result = System.Text.Encoding.Default.GetBytes(xmlSigned.OuterXml);
+                result = System.Text.Encoding.UTF8.GetBytes(xmlSigned.OuterXml);
             }
             freePKCS11();
             return result;
@@ -319,16 +328,13 @@ namespace Daltatix.Crypto
         {
             try
             {
-                var param = new CspParameters();
                 if (RsaPrivateKey.Modulus.Value == null)
                 {
                     freePKCS11();
                     throw new ArgumentException("Not using rsa Privatekey in device. Param is null");
                 }
-                string tmp = System.Text.Encoding.Default.GetString(RsaPrivateKey.Modulus.Value);
-                param.KeyContainerName = Convert.ToString(tmp);
               
-                using (var rsaCSP = new RSACryptoServiceProvider(param))
+                using (var rsaCSP = new TokenRsa(Session, RsaPrivateKey, X509Cert2))
                 {
                     var signedXml = new SignedXml(xmlDoc);
                     signedXml.SigningKey = rsaCSP;
@@ -383,11 +389,11 @@ namespace Daltatix.Crypto
                 if (dataToVerify == null)
                 {
                     freePKCS11();
-                    throw (new ArgumentNullException("No data to verify.", "dataToVerify"));
+                    throw (new ArgumentNullException("dataToVerify", "No data to verify."));
                 }
 
                 var xmlSignedDoc = new XmlDocument();
-                string tmp = System.Text.Encoding.Default.GetString(dataToVerify);
+                string tmp = System.Text.Encoding.UTF8.GetString(dataToVerify);
                 xmlSignedDoc.XmlResolver = null;
                 xmlSignedDoc.PreserveWhitespace = true;
                 xmlSignedDoc.LoadXml(tmp);
@@ -407,7 +413,9 @@ namespace Daltatix.Crypto
                     }
                 }
                 signedXml.LoadXml((XmlElement)nodeList[nodeList.Count - 1]);
-                return signedXml.CheckSignature();
+                // Only a certificate in KeyInfo that signed the document and chains to a trusted root counts.
+                return signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(d => d.Certificates.OfType<X509Certificate2>())
+                    .Any(cert => signedXml.CheckSignature(cert, false));
             }
             catch (Exception ex)
             {
@@ -417,7 +425,55 @@ namespace Daltatix.Crypto
             }
         }
 
+        /// <summary>
+        /// The token's RSA key for SignedXml: the public half comes from the token's certificate, and
+        /// every signature is made on the token with CKM_RSA_PKCS over the DigestInfo.
+        /// </summary>
+        private class TokenRsa : RSA
+        {
+            private readonly Session session;
+            private readonly RSAPrivateKey privateKey;
+            private readonly RSA publicKey;
 
+            public TokenRsa(Session session, RSAPrivateKey privateKey, X509Certificate2 certificate)
+            {
+                this.session = session;
+                this.privateKey = privateKey;
+                this.publicKey = (RSA)certificate.PublicKey.Key;
+                KeySizeValue = publicKey.KeySize;
+            }
 
+            // .NET Framework's PKCS#1 formatter hands over the hash.
+            public override byte[] SignHash(byte[] hash, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding)
+            {
+                var algorithm = new Org.BouncyCastle.Asn1.X509.AlgorithmIdentifier(
+                    new Org.BouncyCastle.Asn1.DerObjectIdentifier(CryptoConfig.MapNameToOID(hashAlgorithm.Name)), Org.BouncyCastle.Asn1.DerNull.Instance);
+                return SignOnToken(new Org.BouncyCastle.Asn1.X509.DigestInfo(algorithm, hash).GetDerEncoded());
+            }
+
+            // Mono's formatter pads the DigestInfo itself (01 FF .. FF 00 DigestInfo) and asks for the raw operation.
+            public override byte[] DecryptValue(byte[] rgb)
+            {
+                return SignOnToken(rgb.Skip(Array.IndexOf(rgb, (byte)0, 1) + 1).ToArray());
+            }
+
+            private byte[] SignOnToken(byte[] digestInfo)
+            {
+                session.SignInit(new Mechanism(CKM.RSA_PKCS), privateKey);
+                return session.Sign(digestInfo);
+            }
+
+            public override RSAParameters ExportParameters(bool includePrivateParameters)
+            {
+                if (includePrivateParameters)
+                    throw new CryptographicException("The private key stays on the token.");
+                return publicKey.ExportParameters(false);
+            }
+
+            public override void ImportParameters(RSAParameters parameters)
+            {
+                throw new NotSupportedException();
+            }
+        }
     }
 }

@@ -449,10 +449,21 @@ namespace Daltatix.Crypto
                     sourceToSign.LoadXml(System.Text.Encoding.UTF8.GetString(dataToSign));
                     XmlDocument xmlSigned = new XmlDocument();
 
-                    xmlSigned = SignEnveloped(sourceToSign);
+                    if (_SignatureType == XmlSignatureType.Detached)
+                    {
+                        xmlSigned = SignDetached(sourceToSign, _UriString);
+                    }
+                    else if (_SignatureType == XmlSignatureType.Enveloped)
+                    {
+                        xmlSigned = SignEnveloped(sourceToSign);
+                    }
+                    else
+                    {
+                        xmlSigned = SignEnveloping(sourceToSign, id);
+                    }
                     return System.Text.Encoding.UTF8.GetBytes(xmlSigned.OuterXml);
-                }catch(Exception ex){
-                    return Encoding.Default.GetBytes(ex.ToString());
+                }catch(Exception){
+                    throw;
                 }
              
             }
@@ -541,7 +552,7 @@ namespace Daltatix.Crypto
             {
                 if (dataToVerify == null)
                 {
-                    throw (new ArgumentNullException("No data to verify.", "dataToVerify"));
+                    throw (new ArgumentNullException("dataToVerify", "No data to verify."));
                 }
 
                 var xmlSignedDoc = new XmlDocument();
@@ -562,7 +573,9 @@ namespace Daltatix.Crypto
                         throw new NullReferenceException("Verification failed: No Signature was found in the document.");
                 }
                 signedXml.LoadXml((XmlElement)nodeList[nodeList.Count - 1]);
-                return signedXml.CheckSignature();
+                // Only a certificate in KeyInfo that signed the document and chains to a trusted root counts.
+                return signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(d => d.Certificates.OfType<X509Certificate2>())
+                    .Any(cert => signedXml.CheckSignature(cert, false));
             }
             catch (Exception ex)
             {

@@ -15,6 +15,11 @@ public static class Program
         new DaltatixSignClass(args[0], args[1], args[2], args[3]);
         bool signed = DaltatixSignClass.Verify(args[4]);
         Console.WriteLine(signed);
+        if (signed)
+            foreach (var invoice in DaltatixSignClass.SignedInvoices)
+                Console.WriteLine(invoice.DataXML);
+        else
+            Console.Error.WriteLine(DaltatixSignClass.ErrorMessage);
         return signed ? 0 : 1;
     }
 }

@@ -15,7 +15,7 @@ namespace Net.Sf.Pkcs11.Wrapper
     public enum CKO : ulong { DATA = 0, CERTIFICATE = 1, PUBLIC_KEY = 2, PRIVATE_KEY = 3, SECRET_KEY = 4 }
 
     /// <summary>A mechanism type; the values are the PKCS#11 CKM_ numbers.</summary>
-    public enum CKM : ulong { }
+    public enum CKM : ulong { RSA_PKCS = 1 }
 
     public enum UserType : ulong { CKU_USER = 1 }
 
@@ -42,6 +42,7 @@ namespace Net.Sf.Pkcs11.Objects
     public class P11Object
     {
         public ObjectClassAttribute Class { get; internal set; }
+        internal IObjectHandle Handle { get; private set; }
 
         internal static P11Object Read(ISession session, IObjectHandle handle)
         {
@@ -66,6 +67,7 @@ namespace Net.Sf.Pkcs11.Objects
                     break;
             }
             obj.Class = new ObjectClassAttribute(cls);
+            obj.Handle = handle;
             return obj;
         }
 
@@ -179,6 +181,20 @@ namespace Net.Sf.Pkcs11
         public void FindObjectsFinal()
         {
             session.FindObjectsFinal();
+        }
+
+        private Mechanism signMechanism;
+        private P11Object signKey;
+
+        public void SignInit(Mechanism mechanism, P11Object key)
+        {
+            signMechanism = mechanism;
+            signKey = key;
+        }
+
+        public byte[] Sign(byte[] data)
+        {
+            return session.Sign(session.Factories.MechanismFactory.Create(signMechanism.CK_MECHANISM.mechanism), signKey.Handle, data);
         }
     }
 

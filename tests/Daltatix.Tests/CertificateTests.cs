@@ -7,6 +7,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Daltatix.Crypto.DaltatixException;
 using Daltatix.Crypto.Utils;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.X509;
+using Org.BouncyCastle.X509.Extension;
 using Xunit;
 
 namespace Daltatix.Tests
@@ -39,6 +43,8 @@ namespace Daltatix.Tests
             File.WriteAllText(Path.Combine(folder, "ca.cnf"), "[ca]\ndefault_ca=ca\n[ca]\ndatabase=index.txt\ndefault_md=sha256\ndefault_crl_days=1\n");
             Tools.Run("openssl", "ca -gencrl -config ca.cnf -keyfile ca.key -cert ca.pem -out ca.crl", folder);
             byte[] crl = File.ReadAllBytes(Path.Combine(folder, "ca.crl"));
+            // An empty list under the CA's name, signed by another key.
+            byte[] forged = Pki.Root("Daltatix Path CA").Crl();
 
             crlServer.Prefixes.Add("http://127.0.0.1:" + crlPort + "/");
             crlServer.Start();
@@ -51,6 +57,8 @@ namespace Daltatix.Tests
                         HttpListenerContext context = crlServer.GetContext();
                         if (context.Request.Url.AbsoluteUri == CrlUrl)
                             context.Response.OutputStream.Write(crl, 0, crl.Length);
+                        else if (context.Request.Url.AbsolutePath == "/forged.crl")
+                            context.Response.OutputStream.Write(forged, 0, forged.Length);
                         else
                             context.Response.StatusCode = 404;
                         context.Response.Close();
@@ -120,26 +128,25 @@ namespace Daltatix.Tests
             Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, null));
             Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now.AddDays(-1), ca.CrlUrl));
             Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Valid.Public, DateTime.Now, null));
+            Assert.Throws<Org.BouncyCastle.Security.InvalidKeyException>(() =>
+                new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, ca.CrlUrl.Replace("Daltatix-CA.crl", "forged.crl")));
+
+            // A distribution point with a directory address only gives no url.
+            X509Certificate2 ldapOnly = Pki.Leaf("Directory Holder", ca.Ca, "ldap://127.0.0.1/cn=Daltatix%20Path%20CA?certificateRevocationList").Public;
+            Assert.Equal("", CRL.GetCRLUrl(ldapOnly));
+            Assert.Equal("", CertUtils.GetCrlUrl(ldapOnly));
         }
 
         [Fact]
         public void CrlTimeCheckInALocalZoneAheadOfUtc()
         {
             // The revocation was an hour ago; two hours ago, in local time seven hours ahead of UTC, it was not yet revoked.
-            string zone = Environment.GetEnvironmentVariable("TZ");
-            Environment.SetEnvironmentVariable("TZ", "Asia/Ho_Chi_Minh");
-            TimeZoneInfo.ClearCachedData();
-            try
+            Tools.InZone("Asia/Ho_Chi_Minh", () =>
             {
                 Assert.Equal(TimeSpan.FromHours(7), TimeZoneInfo.Local.BaseUtcOffset);
                 Assert.False(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now.AddHours(-2), ca.CrlUrl));
                 Assert.True(new CRL().GetCertificateRevokedStatusFromCRL(ca.Revoked.Public, DateTime.Now, null));
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("TZ", zone);
-                TimeZoneInfo.ClearCachedData();
-            }
+            });
         }
 
         [Fact]
@@ -147,6 +154,18 @@ namespace Daltatix.Tests
         {
             X509Certificate2 cert = ca.Valid.Public;
             Assert.Equal(ca.Ca.Public.Thumbprint, CertUtils.GetParentCertificate(cert).Thumbprint);
+            // A certificate without a Subject Key Identifier of its own.
+            X509V3CertificateGenerator gen = new X509V3CertificateGenerator();
+            gen.SetSerialNumber(Org.BouncyCastle.Math.BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            gen.SetSubjectDN(new X509Name("CN=No Key Identifier"));
+            gen.SetIssuerDN(ca.Ca.Cert.SubjectDN);
+            gen.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            gen.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            gen.SetPublicKey(ca.Valid.Key.Public);
+            gen.AddExtension(X509Extensions.AuthorityKeyIdentifier, false,
+                new AuthorityKeyIdentifier(X509ExtensionUtilities.CreateSubjectKeyIdentifier(ca.Ca.Key.Public).GetKeyIdentifier()));
+            X509Certificate2 noKeyId = new X509Certificate2(gen.Generate(new Asn1SignatureFactory("SHA256WITHRSA", ca.Ca.Key.Private)).GetEncoded());
+            Assert.Equal(ca.Ca.Public.Thumbprint, CertUtils.GetParentCertificate(noKeyId).Thumbprint);
             X509Certificate2[] chain = CertUtils.GetChainCertificate(cert);
             Assert.Equal(new[] { cert.Thumbprint, ca.Ca.Public.Thumbprint }, Array.ConvertAll(chain, c => c.Thumbprint));
             Org.BouncyCastle.X509.X509Certificate[] bcChain = CertUtils.GetChainBouncyCastleCertificate(cert);
@@ -167,6 +186,9 @@ namespace Daltatix.Tests
             {
                 Assert.True(CertUtils.CheckCertificatePath(ca.Valid.Public, DateTime.Now));
                 Assert.False(CertUtils.CheckCertificatePath(ca.Valid.Public, DateTime.Now.AddYears(2)));
+                TestCert expired = Pki.Issue("Expired Holder", Pki.NewKey(), ca.Ca, KeyUsage.DigitalSignature,
+                    DateTime.UtcNow.AddDays(-10), DateTime.UtcNow.AddDays(-1), null, null);
+                Assert.False(CertUtils.CheckCertificatePath(expired.Public, DateTime.Now));
             }
             finally
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using TeltaRix;
 using Xunit;
 
@@ -56,6 +57,9 @@ namespace Daltatix.Tests
         public void InvoiceHeldByTheServiceIsSigned()
         {
             Assert.True(Verify(service.PartnerToken, pki.Signer.Serial, service.InvoiceGuid));
+            string signed = DaltatixSignClass.SignedInvoices.Single().DataXML;
+            Assert.Contains("<DSCKS><NBan><Signature", signed);
+            Assert.True(new Daltatix.Crypto.Xml().Verify(System.Text.Encoding.UTF8.GetBytes(signed)));
         }
 
         [Fact]

@@ -41,8 +41,12 @@ namespace Daltatix.Tests
         [Fact]
         public void InvisibleSignatureVerifiesAndNamesItsSigner()
         {
-            byte[] signed = SignAndVerify(new Pdf { Visible = false });
+            byte[] signed = SignAndVerify(new Pdf { Visible = false, Reason = "Approval", Location = "Ha Noi" });
 
+            AcroFields fields = new PdfReader(signed).AcroFields;
+            PdfDictionary sig = fields.GetSignatureDictionary(fields.GetSignatureNames()[0]);
+            Assert.Equal("Approval", sig.GetAsString(PdfName.Reason).ToUnicodeString());
+            Assert.Equal("Ha Noi", sig.GetAsString(PdfName.Location).ToUnicodeString());
             Assert.Equal(pki.Signer.Public.Thumbprint, PdfUtils.GetCertFromPDFSignature(signed)[0].Thumbprint);
             Assert.InRange(PdfUtils.GetDataSignedFromPDFSignature(signed), DateTime.Now.AddMinutes(-5), DateTime.Now.AddMinutes(1));
 
@@ -75,6 +79,8 @@ namespace Daltatix.Tests
                 Pdf pdf = new Pdf { Visible = false };
                 Assert.True(pdf.Verify(pdf.Sign(intact, second)));
                 Assert.False(pdf.Verify(pdf.Sign(altered, second)));
+                // An intact signature by a certificate that no trusted root issued.
+                Assert.False(pdf.Verify(pdf.Sign(NewPdf(), Pki.Leaf("Stranger", Pki.Root("Unknown CA")).WithKey)));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Daltatix.Crypto;
@@ -42,13 +43,62 @@ namespace Daltatix.Tests
             Assert.True(pkcs11.IsLogin);
             Assert.Equal(token.Certificate.Thumbprint, pkcs11.X509Cert2.Thumbprint);
 
-            byte[] signed = pkcs11.SignPkcs11(Encoding.Default.GetBytes("<HDon><DLHDon>42</DLHDon></HDon>"));
+            byte[] signed = pkcs11.SignPkcs11(Encoding.UTF8.GetBytes("<HDon><DLHDon>Hóa đơn 42</DLHDon></HDon>"));
 
-            string text = Encoding.Default.GetString(signed);
+            string text = Encoding.UTF8.GetString(signed);
+            Assert.Contains("<DLHDon>Hóa đơn 42</DLHDon>", text);
             Assert.Contains("<X509Certificate>" + Convert.ToBase64String(token.Certificate.RawData) + "</X509Certificate>", text);
             using (new LicenceFlag("ruleXML"))
-                Assert.True(pkcs11.Verify(signed));
+            {
+                // The token's self-made certificate counts only while it is a trusted root.
+                Assert.False(pkcs11.Verify(signed));
+                Stores.Add(StoreName.Root, StoreLocation.CurrentUser, token.Certificate);
+                try
+                {
+                    Assert.True(pkcs11.Verify(signed));
+                }
+                finally
+                {
+                    Stores.Remove(StoreName.Root, StoreLocation.CurrentUser, token.Certificate);
+                }
+            }
             Assert.False(pkcs11.Verify(signed));
+            Assert.False(new XMLPkcs11().Verify(signed));
+        }
+
+        [Fact]
+        public void TokenOutsideSlotOneIsTaken()
+        {
+            // Two copies of the signing token at slot IDs 10 and 11; the free slot is then 2, so no slot has ID 1.
+            string folder = Tools.TempFolder();
+            string conf = Environment.GetEnvironmentVariable("SOFTHSM2_CONF");
+            Encoding latin1 = Encoding.GetEncoding("ISO-8859-1");
+            string signing = Directory.GetFiles(Path.Combine(token.Folder, "tokens"), "token.object", SearchOption.AllDirectories)
+                .Single(f => latin1.GetString(File.ReadAllBytes(f)).Contains("00000001"));
+            try
+            {
+                foreach (string id in new[] { "0000000a", "0000000b" })
+                {
+                    string copy = Path.Combine(folder, "tokens", id);
+                    Directory.CreateDirectory(copy);
+                    foreach (string file in Directory.GetFiles(Path.GetDirectoryName(signing)))
+                        File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+                    string tokenObject = Path.Combine(copy, "token.object");
+                    File.WriteAllBytes(tokenObject, latin1.GetBytes(latin1.GetString(File.ReadAllBytes(tokenObject)).Replace("00000001", id)));
+                }
+                File.WriteAllText(Path.Combine(folder, "softhsm2.conf"), File.ReadAllText(conf).Replace(token.Folder, folder));
+                Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(folder, "softhsm2.conf"));
+
+                XMLPkcs11 pkcs11 = new XMLPkcs11();
+                Assert.Equal(0, pkcs11.openConnection(TokenFixture.Module, TokenFixture.Pin));
+                byte[] signed = pkcs11.SignPkcs11(Encoding.UTF8.GetBytes("<Data />"));
+                Assert.Contains(Convert.ToBase64String(token.Certificate.RawData), Encoding.UTF8.GetString(signed));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SOFTHSM2_CONF", conf);
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

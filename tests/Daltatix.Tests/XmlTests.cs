@@ -43,6 +43,11 @@ namespace Daltatix.Tests
 
             byte[] tampered = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(signed).Replace("1000000", "9000000"));
             Assert.False(new Xml().Verify(tampered));
+
+            // A signer whose certificate no trusted root issued.
+            using (new LicenceFlag("ruleXML"))
+                signed = InvoiceSigner(id).Sign(Encoding.UTF8.GetBytes(Invoice(id)), Pki.Leaf("Stranger", Pki.Root("Unknown CA")).WithKey);
+            Assert.False(new Xml().Verify(signed));
         }
 
         [Fact]
@@ -94,6 +99,10 @@ namespace Daltatix.Tests
             Xml fromStore = new Xml();
             fromStore.loadCertificate();
             Assert.True(new Xml().Verify(fromStore.Sign(Encoding.UTF8.GetBytes("<Data><Item>2</Item></Data>"))));
+
+            bySerial.SignatureType = Xml.XmlSignatureType.Enveloping;
+            Assert.StartsWith("<Signature", Encoding.UTF8.GetString(bySerial.Sign(Encoding.UTF8.GetBytes("<Data />"))));
+            Assert.Throws<XmlException>(() => bySerial.Sign(Encoding.UTF8.GetBytes("<Data>")));
         }
 
         [Fact]
@@ -140,6 +149,12 @@ namespace Daltatix.Tests
             Assert.Equal("003CABFF", DataUtils.ByteArrayToHexString(data));
             Assert.Equal(data, DataUtils.HexStringToByteArray("003cabff"));
             Assert.Throws<NullReferenceException>(() => DataUtils.ByteArrayToHexString(new byte[0]));
+        }
+
+        [Fact]
+        public void LocalTimeZoneNameOfAZoneOutsideWindowsNames()
+        {
+            Tools.InZone("Asia/Ho_Chi_Minh", () => Assert.Equal(TimeZoneInfo.Local.DisplayName, XmlUtils.GetLocalTimeZoneName(false)));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Org.BouncyCastle.X509;
+using Daltatix.Crypto.DaltatixException;
 
 namespace Daltatix.Crypto.Utils
 {
@@ -36,6 +37,13 @@ namespace Daltatix.Crypto.Utils
 
             X509CrlParser parser = new X509CrlParser();
             X509Crl crl = parser.ReadCrl(crlBytes);
+            // Only a list that the certificate's issuer signed, and that is not past its next update, is read.
+            X509Certificate2 issuer = CertUtils.GetParentCertificate(x509Cert2);
+            if (issuer == null)
+                throw new BaseException("Issuer certificate not found.");
+            crl.Verify(CertUtils.ToX509BouncyCastleCertificate(issuer).GetPublicKey());
+            if (crl.NextUpdate.HasValue && crl.NextUpdate.Value < DateTime.UtcNow)
+                throw new BaseException("The CRL is out of date.");
 
             Org.BouncyCastle.Math.BigInteger serial = new Org.BouncyCastle.Math.BigInteger(x509Cert2.SerialNumber, 16);
 
@@ -74,6 +82,8 @@ namespace Daltatix.Crypto.Utils
                         sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData);
                         ind = sData.ToLower().IndexOf("http://");
                         ind1 = sData.ToLower().IndexOf(".crl");
+                        if (ind < 0 || ind1 < ind)
+                            return string.Empty;
                         sData = sData.Substring(ind, ind1 + 4 - ind);
 
                         return sData;

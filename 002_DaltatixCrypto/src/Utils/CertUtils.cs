@@ -235,7 +235,7 @@ namespace Daltatix.Crypto.Utils
             {
                 X509Extension extCurrent = enumMetadata.Current;
 
-                if (extCurrent.Oid.FriendlyName == "Key Usage")
+                if (extCurrent.Oid.Value == "2.5.29.15")
                 {
                     X509KeyUsageExtension ext = (X509KeyUsageExtension)extCurrent;
                     bool flag = false;
@@ -265,6 +265,13 @@ namespace Daltatix.Crypto.Utils
             bool flag = false;
 
             if (x509Cert == null)
+                return flag;
+            // The whole path, the certificate itself included, must be valid and correctly signed at timeCheck;
+            // revocation is checked apart, with CheckOcsp or the CRL class.
+            X509Chain path = new X509Chain();
+            path.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+            path.ChainPolicy.VerificationTime = timeCheck;
+            if (!path.Build(x509Cert))
                 return flag;
             // Lay ra parent Cert cua cert hien tai
             X509Certificate2 parentCert = CertUtils.GetParentCertificate(x509Cert);
@@ -357,6 +364,8 @@ namespace Daltatix.Crypto.Utils
                         sData = System.Text.Encoding.UTF8.GetString(extCurrent.RawData);
                         ind = sData.ToLower().IndexOf("http://");
                         ind1 = sData.ToLower().IndexOf(".crl");
+                        if (ind < 0 || ind1 < ind)
+                            return string.Empty;
                         sData = sData.Substring(ind, ind1 + 4 - ind);
 
                         return sData;
@@ -408,7 +417,7 @@ namespace Daltatix.Crypto.Utils
 
                 X509Extension extSubjectKeyIdentifier = parentCert.Extensions["2.5.29.14"];
 
-                string strSubjectKeyIdentifier = GetExtensionValue(extSubjectKeyIdentifier);
+                string strSubjectKeyIdentifier = extSubjectKeyIdentifier == null ? null : GetExtensionValue(extSubjectKeyIdentifier);
 
                 if (strSubjectKeyIdentifier == strAuthorityKeyIdentifier)
                     return ele.Certificate;

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Daltatix.Crypto.Utils
 {
@@ -39,6 +40,10 @@ namespace Daltatix.Crypto.Utils
             if (string.IsNullOrEmpty(hex))
             {
                 throw new NullReferenceException("No data to convert. Check Hex input.");
+            }
+            if (hex.Length % 2 != 0 || !hex.All(Uri.IsHexDigit))
+            {
+                throw new ArgumentException("Not a hex string. Check Hex input.", "hex");
             }
 
             byte[] bytes = new byte[hex.Length / 2];

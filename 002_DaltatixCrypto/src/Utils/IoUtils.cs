@@ -52,7 +52,8 @@ namespace Daltatix.Crypto.Utils
         {
             try
             {
-                if (!IsConnected(tsaUrl, 80, 200))
+                Uri tsaUri = new Uri(tsaUrl);
+                if (!IsConnected(tsaUri.Host, tsaUri.Port, 200))
                     return new DateTime(1, 1, 1);
                 // create request
                 TimeStampRequestGenerator requestGen = new TimeStampRequestGenerator();
@@ -114,7 +115,7 @@ namespace Daltatix.Crypto.Utils
             }
             catch { return System.DateTime.MinValue; }
 
-            if (ajd.Substring(38, 9) != "UTC(NIST)") return System.DateTime.MinValue;
+            if (ajd.Length < 47 || ajd.Substring(38, 9) != "UTC(NIST)") return System.DateTime.MinValue;
 
             if (ajd.Substring(30, 1) != "0") return System.DateTime.MinValue;
 
@@ -154,6 +155,7 @@ namespace Daltatix.Crypto.Utils
             // get response
             HttpWebResponse response = (HttpWebResponse)webRequest.GetResponse();
             DateTime dtServer = Convert.ToDateTime(response.GetResponseHeader("Date"));
+            response.Close();
             DateTime dt=dtServer.AddMinutes(-7);
             dt=dt.AddSeconds(-4);
             return dt.ToUniversalTime();

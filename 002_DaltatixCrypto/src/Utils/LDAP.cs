@@ -92,7 +92,7 @@ namespace Daltatix.Crypto.Utils
 			if (_UserName == null || _UserName.Trim() == string.Empty) throw new InitException("Username not initialize.");
 			if (_Password == null || _Password.Trim() == string.Empty) throw new InitException("Password not initialize.");
 
-			_DirRoot = new DirectoryEntry(_DomainIP, _UserName, _Password, AuthenticationTypes.None);
+			_DirRoot = new DirectoryEntry(_DomainIP, _UserName, _Password, AuthenticationTypes.SecureSocketsLayer);
 			X509Certificate2Collection lstTS = new X509Certificate2Collection();
 
 			_DirRoot.Path = _DomainIP + "/" + GetSearchArea(_UserName);
@@ -107,13 +107,14 @@ namespace Daltatix.Crypto.Utils
 
 				foreach (SearchResult sr in orgResults)
 				{
-					var v = sr.GetDirectoryEntry().Properties["userCertificate;binary"].Value;
-
-					if (v != null && v.ToString() != string.Empty)
+					foreach (var v in sr.GetDirectoryEntry().Properties["userCertificate;binary"])
 					{
-						byte[] valueAsBytes = v as byte[];
-						X509Certificate2 ts = new X509Certificate2(valueAsBytes);
-						lstTS.Add(ts);
+						if (v != null && v.ToString() != string.Empty)
+						{
+							byte[] valueAsBytes = v as byte[];
+							X509Certificate2 ts = new X509Certificate2(valueAsBytes);
+							lstTS.Add(ts);
+						}
 					}
 				}
 				orgResults.Dispose();
@@ -146,7 +147,7 @@ namespace Daltatix.Crypto.Utils
 
 			try
 			{
-				string sFilter = SpaceTrim(strFilter);
+				string sFilter = string.Join(",", strFilter.Split(',').Select(n => n.Trim()));
 
 				List<String> lstFilter = sFilter.Split(',').ToList();
 

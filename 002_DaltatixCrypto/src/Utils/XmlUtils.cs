@@ -21,8 +21,7 @@ namespace Daltatix.Crypto.Utils
         public static string GetLocalTimeZoneName(bool isShortName)
         {
             string time_zone_name = string.Empty;
-            TimeZone mytimeZone = TimeZone.CurrentTimeZone;
-            TimeZoneInfo timeZone = TimeZoneInfo.FindSystemTimeZoneById(mytimeZone.StandardName);
+            TimeZoneInfo timeZone = TimeZoneInfo.Local;
             time_zone_name = timeZone.DisplayName;
             if (isShortName)
                 time_zone_name = time_zone_name.Substring(1, (time_zone_name.IndexOf(')') - 1));
@@ -136,6 +135,7 @@ namespace Daltatix.Crypto.Utils
             catch (Exception ex)
             {
                 System.Console.WriteLine("{0}", ex.Message);
+                throw;
             }
             return rslt;
         }
