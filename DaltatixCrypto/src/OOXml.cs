@@ -112,7 +112,7 @@ namespace Daltatix.Crypto
         {
             byte[] buffer = new byte[4096];
 
-            source.Write(buffer, 0, 4096);
+            source.Write(buffer, 0, buffer.Length);
 
             return buffer;
         }
@@ -121,7 +121,7 @@ namespace Daltatix.Crypto
             byte[] buffer = new byte[4096];
             int bytesRead;
 
-            while ((bytesRead = source.Read(buffer, 0, 4096)) > 0)
+            while ((bytesRead = source.Read(buffer, 0, buffer.Length)) > 0)
                 target.Write(buffer, 0, bytesRead);
 
             return buffer;

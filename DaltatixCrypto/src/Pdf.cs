@@ -248,7 +248,7 @@ namespace Daltatix.Crypto
 
                     byte[] messageBuffer = new byte[8192];
 
-                    while ((bytesAvailable = stream.Read(messageBuffer, 0, 8192)) > 0)
+                    while ((bytesAvailable = stream.Read(messageBuffer, 0, messageBuffer.Length)) > 0)
                     {
                         messageStream.Write(messageBuffer, 0, bytesAvailable);
                     }
@@ -263,7 +263,7 @@ namespace Daltatix.Crypto
 
                 byte[] messageBuffer = new byte[8192];
 
-                while ((bytesAvailable = stream.Read(messageBuffer, 0, 8192)) > 0)
+                while ((bytesAvailable = stream.Read(messageBuffer, 0, messageBuffer.Length)) > 0)
                 {
                     hash.TransformBlock(messageBuffer, 0, bytesAvailable, messageBuffer, 0);
                 }

@@ -4,9 +4,9 @@ namespace Daltatix.Crypto.Utils
 {
     public enum Certify
     {
-        Certified_Form_Filling_And_Annotations = 3,
-        Not_Certified = 0,
-        Certified_Form_Filling = 2,
-        Certified_No_Changes_Allowed = 1
+        Certified_Form_Filling_And_Annotations = PdfSignatureAppearance.CERTIFIED_FORM_FILLING_AND_ANNOTATIONS,
+        Not_Certified = PdfSignatureAppearance.NOT_CERTIFIED,
+        Certified_Form_Filling = PdfSignatureAppearance.CERTIFIED_FORM_FILLING,
+        Certified_No_Changes_Allowed = PdfSignatureAppearance.CERTIFIED_NO_CHANGES_ALLOWED
     }
 }

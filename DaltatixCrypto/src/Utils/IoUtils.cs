@@ -54,7 +54,7 @@ namespace Daltatix.Crypto.Utils
             {
                 Uri tsaUri = new Uri(tsaUrl);
                 if (!IsConnected(tsaUri.Host, tsaUri.Port, 200))
-                    return new DateTime(1, 1, 1);
+                    return DateTime.MinValue;
                 // create request
                 TimeStampRequestGenerator requestGen = new TimeStampRequestGenerator();
                 requestGen.SetCertReq(true);
@@ -75,7 +75,7 @@ namespace Daltatix.Crypto.Utils
                 HttpWebResponse hwp = (HttpWebResponse)con.GetResponse();
                 if (hwp == null)
                 {
-                    return new DateTime(1, 1, 1);
+                    return DateTime.MinValue;
                 }
                 Stream responseStream = new BufferedStream(hwp.GetResponseStream());
                 
@@ -85,7 +85,7 @@ namespace Daltatix.Crypto.Utils
             }
             catch (Exception)
             {
-                return new DateTime(1, 1, 1);
+                return DateTime.MinValue;
             }
         }
 
