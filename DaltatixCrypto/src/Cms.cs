@@ -112,11 +112,11 @@ namespace Daltatix.Crypto
             {
                 throw new ArgumentException("Key is null. Check strKey.", "strKey");
             }
-            string strIvOut = System.Text.Encoding.Default.GetString(DataUtils.HexStringToByteArray(strKey));
+            string strKeyXml = System.Text.Encoding.Default.GetString(DataUtils.HexStringToByteArray(strKey));
             XmlDocument xmlDoc = new XmlDocument();
             // With no resolver, external entities and DTDs in the key text are never fetched.
             xmlDoc.XmlResolver = null;
-            xmlDoc.LoadXml(strIvOut);
+            xmlDoc.LoadXml(strKeyXml);
             XmlNode nodeSysmetricKey = xmlDoc.SelectSingleNode("/SysmetricKey");
             // When the root element is not SysmetricKey, the returned key has no Key or IV set;
             // the result is never null. A missing child element makes SelectSingleNode return null
@@ -530,10 +530,10 @@ namespace Daltatix.Crypto
 
                 if (coll.Count > 0)
                 {
-                    X509Certificate2Enumerator mm = coll.GetEnumerator();
-                    while (mm.MoveNext())
+                    X509Certificate2Enumerator enumerator = coll.GetEnumerator();
+                    while (enumerator.MoveNext())
                     {
-                        certForReturn = mm.Current;
+                        certForReturn = enumerator.Current;
                         break;
                     }
                 }

@@ -84,7 +84,7 @@ namespace Daltatix.Crypto
         /// <summary>
         /// Thiết lập vị trí của khung chữ ký trên trục X (mặc định là 0) 
         /// </summary>
-        public int SigXSetCrypto
+        public int SigX
         {
             get { return sigX; }
             set { sigX = value; }
@@ -274,7 +274,7 @@ namespace Daltatix.Crypto
             }
         }
 
-        private float CaculateImageWidth(float imgWidth, float imgHeight, float sigHeight)
+        private float CalculateImageWidth(float imgWidth, float imgHeight, float sigHeight)
         {
             float result = 0.0f;
             float ratio = 0.0f;
@@ -377,7 +377,7 @@ namespace Daltatix.Crypto
                     {
                         iTextSharp.text.Image img = iTextSharp.text.Image.GetInstance(imagePath);
 
-                        float imgWidth = CaculateImageWidth(img.Width, img.Height, sigH);
+                        float imgWidth = CalculateImageWidth(img.Width, img.Height, sigH);
 
                         img.SetAbsolutePosition(0, 0);
                         img.ScaleToFit(imgWidth, sigH);
@@ -663,8 +663,8 @@ namespace Daltatix.Crypto
             string fontPath = System.IO.Path.Combine(systemDir.FullName, "Fonts");
 
             // Create the font using one of the true type font files
-            BaseFont luxiSerif = BaseFont.CreateFont(fontPath + "\\times.ttf", "Identity-H", true);
-            BaseFont luxiSansBold = BaseFont.CreateFont(fontPath + "\\arial.ttf", "Identity-H", true);
+            BaseFont timesFont = BaseFont.CreateFont(fontPath + "\\times.ttf", "Identity-H", true);
+            BaseFont arialFont = BaseFont.CreateFont(fontPath + "\\arial.ttf", "Identity-H", true);
 
             // Sets sign information
             sigAppearance.SignDate = System.DateTime.Now;
@@ -673,7 +673,7 @@ namespace Daltatix.Crypto
             string signerName = PdfPkcs7.GetSubjectFields(chain[0]).GetField("CN");
             DateTime signingTime = sigAppearance.SignDate;
             sigAppearance.Layer2Text = String.Format(SigTextFormat, signerName, signingTime);
-            sigAppearance.Layer2Font = new iTextSharp.text.Font(luxiSansBold);
+            sigAppearance.Layer2Font = new iTextSharp.text.Font(arialFont);
         }
         static void SetSigPosition(PdfSignatureAppearance sigAppearance, int oldSigCount)
         {

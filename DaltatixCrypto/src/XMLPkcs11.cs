@@ -25,7 +25,7 @@ namespace Daltatix.Crypto
         private RSAPrivateKey rsaPrivateKey;
         private Session session;
         private string passWord { get; set; }
-        private Mechanism mechainsm;
+        private Mechanism mechanism;
         private RSAPublicKey rsaPublicKey;
         private SecretKey secretKey;
         private string hsmDllName = "";
@@ -63,11 +63,11 @@ namespace Daltatix.Crypto
                 return isLogin;
             }
         }
-        private Mechanism Mechainsm
+        private Mechanism Mechanism
         {
             get
             {
-                return mechainsm;
+                return mechanism;
             }
 
         }
@@ -248,7 +248,7 @@ namespace Daltatix.Crypto
                     CKM[] cKMs = token.MechanismList;
                     Mechanism mechanism = new Mechanism(cKMs[1]);
                     CK_MECHANISM CK_MECHAN = mechanism.CK_MECHANISM;
-                    this.mechainsm = mechanism;
+                    this.mechanism = mechanism;
                 }
             }
             catch (Exception ex)
@@ -334,10 +334,10 @@ namespace Daltatix.Crypto
                     throw new ArgumentException("Not using rsa Privatekey in device. Param is null");
                 }
               
-                using (var rsaCSP = new TokenRsa(Session, RsaPrivateKey, X509Cert2))
+                using (var tokenKey = new TokenRsa(Session, RsaPrivateKey, X509Cert2))
                 {
                     var signedXml = new SignedXml(xmlDoc);
-                    signedXml.SigningKey = rsaCSP;
+                    signedXml.SigningKey = tokenKey;
                     //define a Reference object
                     var reference = new Reference();
                     reference.Uri = "";
@@ -352,7 +352,7 @@ namespace Daltatix.Crypto
                     //add the public key to allow the recipient to validate the digital signature (ds:keyInfo element)
                     var clause = new KeyInfo();
                     clause.AddClause(new KeyInfoX509Data(X509Cert2));
-                    clause.AddClause(new RSAKeyValue(rsaCSP));
+                    clause.AddClause(new RSAKeyValue(tokenKey));
                     signedXml.KeyInfo = clause;
                     //compute signature
                     signedXml.ComputeSignature();

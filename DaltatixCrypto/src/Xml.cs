@@ -274,8 +274,8 @@ namespace Daltatix.Crypto
 
                 XmlNode recv = myXmlDoc.DocumentElement;
 
-                XmlNodeList x = recv.SelectNodes("//SignatureProperties");
-                dataObject.Data = x;
+                XmlNodeList properties = recv.SelectNodes("//SignatureProperties");
+                dataObject.Data = properties;
                 signedXml.AddObject(dataObject);
 
                 signedXml.ComputeSignature();

@@ -65,15 +65,15 @@ namespace TeltaRix
 
                 try
                 {
-                    var sml = new InvoiceSigned();
-                    sml.InvoiceGUID = new Guid(InvoiceGUID);
+                    var invoice = new InvoiceSigned();
+                    invoice.InvoiceGUID = new Guid(InvoiceGUID);
 
-                    List<InvoiceSigned> lstsml = new List<InvoiceSigned>();
-                    List<InvoiceSigned> lstresult = null;
-                    lstsml.Add(sml);
+                    List<InvoiceSigned> invoices = new List<InvoiceSigned>();
+                    List<InvoiceSigned> results = null;
+                    invoices.Add(invoice);
                     // Sends a one-item list under command 805; an empty string back means success,
                     // any text is the error.
-                    errormess = rmcmd.TransferCommandAndProcessResult(805, lstsml, out lstresult);
+                    errormess = rmcmd.TransferCommandAndProcessResult(805, invoices, out results);
 
                     if (errormess.Length > 0)
                     {
@@ -82,13 +82,13 @@ namespace TeltaRix
                     }
                     // Assumes the result list has at least one item; an empty list throws and ends
                     // in false.
-                    var rxml = lstresult[0].DataXML;
+                    var rxml = results[0].DataXML;
                     Xml bkxml = new Xml();
                     bkxml.loadCertificate(TokenCertificate);
                     bkxml.tagSaveResult = "HDon/DSCKS/NBan";
                     bkxml.tagSigning = "DLHDon";
 
-                    foreach (var ins in lstresult)
+                    foreach (var ins in results)
                     {
                         bkxml.idTagSigning = ins.InvoiceGUID.ToString();
 
@@ -100,11 +100,11 @@ namespace TeltaRix
                         }
                         // Signs the UTF-8 bytes and writes the signed XML back into the result
                         // object, which SignedInvoices hands to the caller.
-                        var resultbc = bkxml.Sign(Encoding.UTF8.GetBytes(ins.DataXML));
+                        var signedXml = bkxml.Sign(Encoding.UTF8.GetBytes(ins.DataXML));
 
-                        ins.DataXML = Encoding.UTF8.GetString(resultbc);
+                        ins.DataXML = Encoding.UTF8.GetString(signedXml);
                     }
-                    SignedInvoices = lstresult;
+                    SignedInvoices = results;
 
                     return errormess.Length == 0;
                 }

@@ -287,9 +287,9 @@ namespace Daltatix.Crypto.Utils
                     // get ra tat ca cac cert chain
                     X509Certificate2[] chainCert = CertUtils.GetChainCertificate(parentCert);
                     // Lay ra phan tu ben ngoai cung
-                    X509Certificate2 out_ = chainCert[chainCert.Length - 1];
+                    X509Certificate2 outerCert = chainCert[chainCert.Length - 1];
 
-                    byte[] outCerRawData = out_.RawData;
+                    byte[] outCerRawData = outerCert.RawData;
                     // Lay ra tat ca cac certificate o trong Store
                     X509Certificate2Collection storeCers = GetX509CertificateFromWinTrustStore();
                    
@@ -589,8 +589,8 @@ namespace Daltatix.Crypto.Utils
                 throw new ArgumentNullException("x509Certificate2");
             }
 
-            var x509CerPaser = new Org.BouncyCastle.X509.X509CertificateParser();
-            Org.BouncyCastle.X509.X509Certificate bcX509Certificate = x509CerPaser.ReadCertificate(x509Certificate2.RawData);
+            var parser = new Org.BouncyCastle.X509.X509CertificateParser();
+            Org.BouncyCastle.X509.X509Certificate bcX509Certificate = parser.ReadCertificate(x509Certificate2.RawData);
 
             return bcX509Certificate;
         }

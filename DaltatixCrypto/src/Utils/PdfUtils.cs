@@ -42,7 +42,7 @@ namespace Daltatix.Crypto.Utils
 
         public static List<X509Certificate2> GetCertFromPDFSignature(byte[] signedData)
         {
-            List<X509Certificate2> listRert = new List<X509Certificate2>();
+            List<X509Certificate2> listCert = new List<X509Certificate2>();
             try
             {
                 PdfReader reader = new PdfReader(signedData);
@@ -55,11 +55,11 @@ namespace Daltatix.Crypto.Utils
                     PdfPkcs7 pkcs7 = fields.VerifySignature(name);
                     DateTime cal = pkcs7.SignDate;
                     Org.BouncyCastle.X509.X509Certificate[] certs = pkcs7.Certificates;
-                    Org.BouncyCastle.X509.X509Certificate cert2 = certs[0];
-                    if (cert2 != null)
+                    Org.BouncyCastle.X509.X509Certificate bcCert = certs[0];
+                    if (bcCert != null)
                     {
-                        X509Certificate2 cer = Daltatix.Crypto.Utils.CertUtils.ToX509Certificate2(cert2);
-                        listRert.Add(cer);
+                        X509Certificate2 cer = Daltatix.Crypto.Utils.CertUtils.ToX509Certificate2(bcCert);
+                        listCert.Add(cer);
                     }
                 }
             }
@@ -67,7 +67,7 @@ namespace Daltatix.Crypto.Utils
             {
                 throw ex;
             }
-            return listRert;
+            return listCert;
         }
 
 
