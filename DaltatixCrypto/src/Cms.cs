@@ -526,7 +526,7 @@ namespace Daltatix.Crypto
             {
                 // Only the first embedded certificate is returned, which need not be the signer's
                 // certificate when several are embedded.
-                X509Certificate2Collection coll = (X509Certificate2Collection)decodedSignedCms.Certificates;
+                X509Certificate2Collection coll = decodedSignedCms.Certificates;
 
                 if (coll.Count > 0)
                 {

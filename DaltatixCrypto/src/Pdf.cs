@@ -637,7 +637,7 @@ namespace Daltatix.Crypto
             for (int k = 0; k < names.Count; ++k)
             {
                 
-                string name = (string)names[k];
+                string name = names[k];
                 Console.Out.WriteLine("Signature name: " + name);
                 Console.Out.WriteLine("Signature covers whole document: " + af.SignatureCoversWholeDocument(name));
                 Console.Out.WriteLine("Document revision: " + af.GetRevision(name) + " of " + af.TotalRevisions);

@@ -216,7 +216,7 @@ namespace Daltatix.Crypto
                                 switch (objects[i].Class.ObjectType)
                                 {
                                     case Net.Sf.Pkcs11.Wrapper.CKO.CERTIFICATE:
-                                        X509PublicKeyCertificate pubCert = ((X509PublicKeyCertificate)objects[i]);
+                                        X509PublicKeyCertificate pubCert = (X509PublicKeyCertificate)objects[i];
                                         if (pubCert != null)
                                             X509Cert2 = new X509Certificate2(pubCert.Value.Value);
                                         break;

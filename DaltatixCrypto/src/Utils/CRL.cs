@@ -47,7 +47,7 @@ namespace Daltatix.Crypto.Utils
 
             Org.BouncyCastle.Math.BigInteger serial = new Org.BouncyCastle.Math.BigInteger(x509Cert2.SerialNumber, 16);
 
-            X509CrlEntry crlEntry = (X509CrlEntry)crl.GetRevokedCertificate(serial);
+            X509CrlEntry crlEntry = crl.GetRevokedCertificate(serial);
 
             if (crlEntry != null && crlEntry.RevocationDate <= timeCheck.ToUniversalTime())
             {

@@ -51,7 +51,7 @@ namespace Daltatix.Crypto.Utils
                 IList<string> signNames = fields.GetSignatureNames();
                 for (int i = 0; i < signNames.Count; i++)
                 {
-                    string name = (string)signNames[i];
+                    string name = signNames[i];
                     PdfPkcs7 pkcs7 = fields.VerifySignature(name);
                     DateTime cal = pkcs7.SignDate;
                     Org.BouncyCastle.X509.X509Certificate[] certs = pkcs7.Certificates;
@@ -82,7 +82,7 @@ namespace Daltatix.Crypto.Utils
                 IList<string> signNames = fields.GetSignatureNames();
                 for (int i = 0; i < signNames.Count; i++)
                 {
-                    string name = (string)signNames[i];
+                    string name = signNames[i];
                     System.Console.Out.WriteLine("Signature name: " + name);
                     System.Console.Out.WriteLine("Signature covers whole document: " + fields.SignatureCoversWholeDocument(name));
                     System.Console.Out.WriteLine("Document revision: " + fields.GetRevision(name) + " of " + fields.TotalRevisions);
