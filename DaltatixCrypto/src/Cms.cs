@@ -56,8 +56,8 @@ namespace Daltatix.Crypto
             bool result = false;
             try
             {
-                X509Certificate2 signerCert = new X509Certificate2();
-                byte[] decodedBytes = null;
+                X509Certificate2 signerCert;
+                byte[] decodedBytes;
                 result = Verify(dataTOVerify, out decodedBytes, out signerCert);
             }
             catch (System.Security.Cryptography.CryptographicException e)
@@ -80,7 +80,7 @@ namespace Daltatix.Crypto
         /// <returns></returns>
         public string GenerateSysmetricKey()
         {
-            string result = string.Empty;
+            string result;
             using (AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider())
             {
                 // 128 bits gives a 16-byte key, which hex-encodes to 32 characters; the IV is one
@@ -506,9 +506,7 @@ namespace Daltatix.Crypto
             // Passing false makes ComputeSignature use the given signer without prompting for a
             // certificate.
             newSignedCms.ComputeSignature(newCmsSigner, false);
-            byte[] encodedSignedCms = newSignedCms.Encode();
-
-            return encodedSignedCms;
+            return newSignedCms.Encode();
         }
 
         /// <summary>

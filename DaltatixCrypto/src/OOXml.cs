@@ -89,17 +89,14 @@ namespace Daltatix.Crypto
                 // verification proceed without an external store.
                 dsm.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
 
-                string signatureId = SignatureID;
-                string manifestHashAlg = ManifestHashAlgorithm;
-
                 // Custom object element.
-                DataObject officeObject = CreateOfficeObject(signatureId, manifestHashAlg);
+                DataObject officeObject = CreateOfficeObject(SignatureID, ManifestHashAlgorithm);
 
                 // This Reference identifies the previous Object element.
                 Reference officeObjectReference = new Reference("#" + OfficeObjectID);
 
                 //Sign
-                dsm.Sign(partsToSign, certificate, rsToSign, signatureId,
+                dsm.Sign(partsToSign, certificate, rsToSign, SignatureID,
                          new DataObject[] { officeObject },
                          new Reference[] { officeObjectReference });
 

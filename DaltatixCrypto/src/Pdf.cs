@@ -276,14 +276,7 @@ namespace Daltatix.Crypto
 
         private float CalculateImageWidth(float imgWidth, float imgHeight, float sigHeight)
         {
-            float result = 0.0f;
-            float ratio = 0.0f;
-
-            ratio = imgWidth / imgHeight;
-
-            result = sigHeight * ratio;
-
-            return result;
+            return sigHeight * (imgWidth / imgHeight);
         }
         /// <summary>
         /// Helper method voi dung an cua X509
@@ -333,7 +326,6 @@ namespace Daltatix.Crypto
         }
         private byte[] PdfSigner(PdfReader reader, bool visible, bool isShowImageStatus, string reason, string location, string contact, bool detached)
         {
-            byte[] result = null;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 PdfStamper stamper = PdfStamper.CreateSignature(reader, memoryStream, '\0', null, true);
@@ -453,7 +445,6 @@ namespace Daltatix.Crypto
                 signatureAppearance.PreClose(exclusion);
 
                 byte[] msg = GetMsgToSign(signatureAppearance.RangeStream, detached);
-                string b64 = Convert.ToBase64String(msg);
                 sigTimeStamp = false;
                 byte[] pk;
                 if (sigTimeStamp)
@@ -472,8 +463,7 @@ namespace Daltatix.Crypto
 
                 signatureAppearance.Close(dic2);
 
-                result = memoryStream.ToArray();
-                return result;
+                return memoryStream.ToArray();
             }
         }
         #region [ Helper methods for working with BouncyCastle ]
@@ -518,8 +508,7 @@ namespace Daltatix.Crypto
             int index = 0;
             foreach (X509ChainElement element in ChainElements)
             {
-                X509Certificate2 x509Cert2Temp = element.Certificate;
-                x509Cert2[index++] = x509Cert2Temp;
+                x509Cert2[index++] = element.Certificate;
             }
             return x509Cert2;
         }
@@ -532,9 +521,7 @@ namespace Daltatix.Crypto
             }
 
             X509CertificateParser certificateParser = new X509CertificateParser();
-            Org.BouncyCastle.X509.X509Certificate bouncyCertificate = certificateParser.ReadCertificate(x509Certificate2.RawData);
-
-            return bouncyCertificate;
+            return certificateParser.ReadCertificate(x509Certificate2.RawData);
         }
         /// <summary>
         /// Method for retrieving the OCSP URL from a Certificate using BouncyCastle
@@ -588,8 +575,7 @@ namespace Daltatix.Crypto
 
             try
             {
-                List<string> url = GetOcspUrl(CertUtils.ToX509Certificate2(certificate));
-                return url;
+                return GetOcspUrl(CertUtils.ToX509Certificate2(certificate));
             }
             catch
             {

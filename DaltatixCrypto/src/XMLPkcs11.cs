@@ -160,7 +160,6 @@ namespace Daltatix.Crypto
         }
         public int openConnection(string pathLib, string passWord)
         {
-            int result = 0;
             if (CheckPkcs11Dll_OpenModule(pathLib) != 0)
             {
                 return _errorStatus;
@@ -247,7 +246,6 @@ namespace Daltatix.Crypto
                     }
                     CKM[] cKMs = token.MechanismList;
                     Mechanism mechanism = new Mechanism(cKMs[1]);
-                    CK_MECHANISM CK_MECHAN = mechanism.CK_MECHANISM;
                     this.mechanism = mechanism;
                 }
             }
@@ -260,7 +258,7 @@ namespace Daltatix.Crypto
 
             }
 
-            return result;
+            return 0;
         }
 
         /// <param name="path">Duong dan vao Driver</param>
@@ -269,8 +267,7 @@ namespace Daltatix.Crypto
             this._errorStatus = -1;
             try
             {
-                String pkcs11ModulePath = path;
-                pkcs11Module = Module.GetInstance(pkcs11ModulePath);
+                pkcs11Module = Module.GetInstance(path);
 
                 if (pkcs11Module != null)
                 {
@@ -309,8 +306,7 @@ namespace Daltatix.Crypto
             XmlDocument sourceToSign = new XmlDocument();
             sourceToSign.XmlResolver = null;
             sourceToSign.LoadXml(System.Text.Encoding.UTF8.GetString(dataToSign));
-            XmlDocument xmlSigned = new XmlDocument();
-            xmlSigned = this.SignPkcs11(sourceToSign);
+            XmlDocument xmlSigned = this.SignPkcs11(sourceToSign);
             if (xmlSigned != null)
             {
                 result = System.Text.Encoding.UTF8.GetBytes(xmlSigned.OuterXml);

@@ -189,7 +189,6 @@ namespace Daltatix.Crypto
             var xmlDigitalSignature = signedXml.GetXml();
 
             //append the element to the Xml document.
-            XmlElement sourceToSign = xmlDoc.DocumentElement;
             XmlDocument xmlSigned = new XmlDocument();
             xmlSigned.LoadXml(xmlDigitalSignature.OuterXml);
             xmlDoc.DocumentElement.AppendChild(xmlDoc.ImportNode(xmlDigitalSignature, true));
@@ -205,7 +204,7 @@ namespace Daltatix.Crypto
         {
             try
             {
-                SignedXml signedXml = new SignedXml(xmlDoc);
+                SignedXml signedXml;
                 if (tagSigning != null && idTagSigning != null)
                 {
                     signedXml = new SignedXmlWithId(xmlDoc, tagSigning);
@@ -390,8 +389,7 @@ namespace Daltatix.Crypto
             //  object with the EncryptedData element.
             ////////////////////////////////////////////////
             EncryptedXml.ReplaceElement(elementToEncrypt, encryptedElement, false);
-            string xml = Doc.InnerXml;
-            return xml;
+            return Doc.InnerXml;
 
         }
 
@@ -447,7 +445,7 @@ namespace Daltatix.Crypto
                     XmlDocument sourceToSign = new XmlDocument();
                     sourceToSign.XmlResolver = null;
                     sourceToSign.LoadXml(System.Text.Encoding.UTF8.GetString(dataToSign));
-                    XmlDocument xmlSigned = new XmlDocument();
+                    XmlDocument xmlSigned;
 
                     if (_SignatureType == XmlSignatureType.Detached)
                     {
@@ -474,7 +472,6 @@ namespace Daltatix.Crypto
         public byte[] SignByte( byte[] baDataToSign)
         {
             byte[] signatureBytes;
-            string signature = string.Empty;
             try
             {
                 SHA256CryptoServiceProvider SHA256 = new SHA256CryptoServiceProvider();
@@ -510,7 +507,6 @@ namespace Daltatix.Crypto
             {
                 return Encoding.Default.GetBytes("-1");
             }
-            byte[] result = null;
             if (dataToSign == null || dataToSign.Length == 0)
             {
                 throw (new ArgumentException("No data to sign.", "dataToSign"));
@@ -523,7 +519,7 @@ namespace Daltatix.Crypto
             XmlDocument sourceToSign = new XmlDocument();
             sourceToSign.XmlResolver = null;
             sourceToSign.LoadXml(System.Text.Encoding.UTF8.GetString(dataToSign));
-            XmlDocument xmlSigned = new XmlDocument();
+            XmlDocument xmlSigned;
 
             if (_SignatureType == XmlSignatureType.Detached)
             {
@@ -537,8 +533,7 @@ namespace Daltatix.Crypto
             {
                 xmlSigned = SignEnveloping(sourceToSign, id);
             }
-            result = System.Text.Encoding.UTF8.GetBytes(xmlSigned.OuterXml);
-            return result;
+            return System.Text.Encoding.UTF8.GetBytes(xmlSigned.OuterXml);
         }
 
         /// <summary>

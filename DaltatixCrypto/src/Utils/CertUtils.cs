@@ -238,10 +238,7 @@ namespace Daltatix.Crypto.Utils
                 if (extCurrent.Oid.Value == "2.5.29.15")
                 {
                     X509KeyUsageExtension ext = (X509KeyUsageExtension)extCurrent;
-                    bool flag = false;
-                    flag = (keyUsageFlags & ext.KeyUsages) == keyUsageFlags;
-
-                    return flag;
+                    return (keyUsageFlags & ext.KeyUsages) == keyUsageFlags;
                 }
             }
 
@@ -456,9 +453,7 @@ namespace Daltatix.Crypto.Utils
             {
                 X509ChainElement ele = enumChain.Current;
 
-                X509Certificate2 oItem = ele.Certificate;
-
-                arrCert[index++] = oItem;
+                arrCert[index++] = ele.Certificate;
             }
             return arrCert;
         }
@@ -553,8 +548,7 @@ namespace Daltatix.Crypto.Utils
 
             try
             {
-                List<string> listUrls = GetOcspUrl(ToX509Certificate2(certificate));
-                return listUrls;
+                return GetOcspUrl(ToX509Certificate2(certificate));
             }
             catch
             {
@@ -579,8 +573,7 @@ namespace Daltatix.Crypto.Utils
                 throw new ArgumentNullException("bCertificate");
             }
 
-            X509Certificate2 x509Certificate2 = new X509Certificate2(certificate.GetEncoded());
-            return x509Certificate2;
+            return new X509Certificate2(certificate.GetEncoded());
         }
         public static Org.BouncyCastle.X509.X509Certificate ToX509BouncyCastleCertificate(X509Certificate2 x509Certificate2)
         {
@@ -590,9 +583,7 @@ namespace Daltatix.Crypto.Utils
             }
 
             var parser = new Org.BouncyCastle.X509.X509CertificateParser();
-            Org.BouncyCastle.X509.X509Certificate bcX509Certificate = parser.ReadCertificate(x509Certificate2.RawData);
-
-            return bcX509Certificate;
+            return parser.ReadCertificate(x509Certificate2.RawData);
         }
         // Summary: Đọc thông tin chứng thư số từ certificate store
         //

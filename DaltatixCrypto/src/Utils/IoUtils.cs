@@ -95,8 +95,7 @@ namespace Daltatix.Crypto.Utils
             try
             {
                 IAsyncResult result = socket.BeginConnect(url.Replace("http://", ""), port, null, null);
-                bool success = result.AsyncWaitHandle.WaitOne(waitTime, true);
-                return success;
+                return result.AsyncWaitHandle.WaitOne(waitTime, true);
             }
             finally
             {

@@ -143,7 +143,7 @@ namespace Daltatix.Crypto.Utils
 		private static string ConvertFilterString(string strFilter)
 		{
 			if (strFilter == null || strFilter == string.Empty) throw new ArgumentNullException("strFilter");
-			string sNewFilter = string.Empty + "(&(";
+			string sNewFilter = "(&(";
 
 			try
 			{
@@ -170,11 +170,9 @@ namespace Daltatix.Crypto.Utils
 
 		private static string SpaceTrim(string input)
 		{
-			int findIndex = -1;
-			findIndex = input.IndexOf(" ");
+			int findIndex = input.IndexOf(" ");
 
-			string retString = string.Empty;
-			retString = input;
+			string retString = input;
 
 			while (findIndex > -1)
 			{
@@ -204,9 +202,7 @@ namespace Daltatix.Crypto.Utils
 			foreach (String s in lstFilter)
 				retStr += (s + ",");
 
-			var strRet = retStr.TrimEnd(',');
-
-			return strRet;
+			return retStr.TrimEnd(',');
 		}
 
 		#endregion

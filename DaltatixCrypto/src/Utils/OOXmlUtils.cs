@@ -15,7 +15,6 @@ namespace Daltatix.Crypto.Utils
 
         public static bool WriteToFile(byte[] data, string outFile)
         {
-            bool isWriten = false;
             if ((data == null) || (data.Length == 0))
                 throw new System.ArgumentException("Data is null.", "data");
             using (FileStream fstream = new FileStream(outFile, System.IO.FileMode.Create, System.IO.FileAccess.Write))
@@ -24,8 +23,7 @@ namespace Daltatix.Crypto.Utils
                 wwriter.Write(data);
                 wwriter.Flush();
             }
-            isWriten = true;
-            return isWriten;
+            return true;
         }
     }
 }

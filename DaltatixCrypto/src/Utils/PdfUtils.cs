@@ -22,8 +22,6 @@ namespace Daltatix.Crypto.Utils
 
         public static bool WritePdfByteToFile(byte[] pdfData, string outFile)
         {
-            bool isWriten = false;
-
             if ((pdfData == null) || (pdfData.Length == 0))
                 throw new System.ArgumentException("Pdf input is null. Please check input data.");
             if(string.IsNullOrEmpty(outFile))
@@ -35,9 +33,7 @@ namespace Daltatix.Crypto.Utils
             {
                 file.Write(pdfData, 0, pdfData.Length);
             }
-            isWriten = true;
-
-            return isWriten;
+            return true;
         }
 
         public static List<X509Certificate2> GetCertFromPDFSignature(byte[] signedData)
@@ -53,7 +49,6 @@ namespace Daltatix.Crypto.Utils
                 {
                     string name = signNames[i];
                     PdfPkcs7 pkcs7 = fields.VerifySignature(name);
-                    DateTime cal = pkcs7.SignDate;
                     Org.BouncyCastle.X509.X509Certificate[] certs = pkcs7.Certificates;
                     Org.BouncyCastle.X509.X509Certificate bcCert = certs[0];
                     if (bcCert != null)

@@ -20,9 +20,7 @@ namespace Daltatix.Crypto.Utils
 
         public static string GetLocalTimeZoneName(bool isShortName)
         {
-            string time_zone_name = string.Empty;
-            TimeZoneInfo timeZone = TimeZoneInfo.Local;
-            time_zone_name = timeZone.DisplayName;
+            string time_zone_name = TimeZoneInfo.Local.DisplayName;
             if (isShortName)
                 time_zone_name = time_zone_name.Substring(1, (time_zone_name.IndexOf(')') - 1));
 
@@ -149,14 +147,12 @@ namespace Daltatix.Crypto.Utils
             if (File.Exists(fileName))
                 throw new System.ArgumentException("File is exists", "fileName");
 
-            bool isWriteSucceed = false;
             using (System.IO.FileStream fs = new FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite))
             {
                 BinaryWriter binaryWriter = new BinaryWriter(fs, System.Text.Encoding.Unicode);
                 binaryWriter.Write(dataXml);
-                isWriteSucceed = true;
             }
-            return isWriteSucceed;
+            return true;
         }
     }
 }
